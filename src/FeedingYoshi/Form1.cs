@@ -952,9 +952,9 @@ namespace FeedingYoshi
 			
 			// All three mute states are re-synced from their check marks, so this one handler
 			// serves every sound item.
-			soundFX.SetMute( SoundFX.FXName.NEWAP, !menuSFXFoundNewAP.Checked );
-			soundFX.SetMute( SoundFX.FXName.GOTYOSHI, !menuSFXFoundYoshi.Checked );
-			soundFX.SetMute( SoundFX.FXName.GOTPLANT, !menuSFXFoundPlant.Checked );
+			soundFX.SetMute( SoundFX.FXName.NEWAP, !(menuSFXFoundNewAP.Checked && menuItem14.Checked) );
+			soundFX.SetMute( SoundFX.FXName.GOTYOSHI, !(menuSFXFoundYoshi.Checked && menuItem14.Checked) );
+			soundFX.SetMute( SoundFX.FXName.GOTPLANT, !(menuSFXFoundPlant.Checked && menuItem14.Checked) );
 		
 		}
 
@@ -1399,7 +1399,7 @@ namespace FeedingYoshi
 				byte[] b = new byte[fs.Length];
 				fs.Read( b, 0, b.Length );
 				fs.Close();
-				webClientResult = (System.Web.Services.Protocols.WebClientAsyncResult)serv.BeginUpload( s[0].Substring(s[0].LastIndexOf( @"\" )+1), b, new AsyncCallback(uploader_OnUploadFile), s[0] );
+				webClientResult = (System.Web.Services.Protocols.WebClientAsyncResult)serv.BeginUpload( s[0].Substring(s[0].LastIndexOf( Path.DirectorySeparatorChar )+1), b, new AsyncCallback(uploader_OnUploadFile), s[0] );
 								
 			}
 			else
@@ -1463,6 +1463,11 @@ namespace FeedingYoshi
 
 		private void menuItem14_Click(object sender, EventArgs e)
 		{
+			menuItem14.Checked = !menuItem14.Checked;
+			soundFX.SetMute( SoundFX.FXName.NOTIFY, !menuItem14.Checked );
+			soundFX.SetMute( SoundFX.FXName.NEWAP, !(menuSFXFoundNewAP.Checked && menuItem14.Checked) );
+			soundFX.SetMute( SoundFX.FXName.GOTYOSHI, !(menuSFXFoundYoshi.Checked && menuItem14.Checked) );
+			soundFX.SetMute( SoundFX.FXName.GOTPLANT, !(menuSFXFoundPlant.Checked && menuItem14.Checked) );
 		}
 
 		private void popUpMenuItem_Click(object sender, EventArgs e)

@@ -230,7 +230,7 @@ namespace YoshiLib {
 
         private void initDb()
         {
-            YoshiDatabase.dbFolder = executingPath + "\\";
+            YoshiDatabase.dbFolder = executingPath + Path.DirectorySeparatorChar;
             if (!YoshiDatabase.DatabaseExists())
             {
                 System.IO.File.Delete(executingPath + "\\favs.dat");
@@ -548,8 +548,8 @@ namespace YoshiLib {
             {
                 swant += EnumEx.GetName(typeof(FruitType), want[i]) + ";";
             }
-            sgive = sgive.Substring(0, sgive.Length - 1);
-            swant = swant.Substring(0, swant.Length - 1);
+            sgive = sgive.TrimEnd(';');
+            swant = swant.TrimEnd(';');
 
             Peer mypeer = new Peer(bm,Dns.GetHostByName(Dns.GetHostName()).AddressList[0]);
             YoshiLogger.WriteLine("<swapReq>" + YoshiLogger.LogSwapMessage(new SwapMessage(mypeer, reciever, swant, sgive, "false")) + "</swapReq>");

@@ -5,7 +5,6 @@ using Ndisuio;
 using YoshiLib.YoshiGameControls;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Threading;
-using mn.util;
 using System.Reflection;
 
 namespace YoshiLib {

@@ -1,6 +1,5 @@
 using System;
 using System.Runtime.InteropServices;
-using System.WindowsCE.Forms;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Windows.Forms;

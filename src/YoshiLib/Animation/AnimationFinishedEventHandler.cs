@@ -1,0 +1,6 @@
+using System;
+
+namespace YoshiLib.Animation
+{
+	public delegate void AnimationFinishedEventHandler(object sender, EventArgs e);
+}

@@ -1,0 +1,6 @@
+using System;
+
+namespace YoshiLib.Helpers
+{
+	public delegate void MethodCallInvoker(object[] arguments);
+}
