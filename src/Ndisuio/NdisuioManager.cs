@@ -285,6 +285,7 @@ namespace Ndisuio
 		/// </summary>
 		public static NDIS_802_11_NETWORK_INFRASTRUCTURE NetworkMode
 		{
+			get {return (NDIS_802_11_NETWORK_INFRASTRUCTURE)BitConverter.ToUInt32(QueryOid(OID.OID_802_11_INFRASTRUCTURE_MODE), 0);}
 			set
 			{
 				unsafe

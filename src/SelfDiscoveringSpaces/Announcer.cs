@@ -146,6 +146,7 @@ namespace SelfDiscoveringSpaces
 								byte[] mbytes = m.ToBytes();
 
 								this.announceClient = new UdpClient();
+								announceClient.EnableBroadcast = true;
 								
 								//if not the listen all adaptor or the loopback adaptor
 								if(a.CurrentIpAddress != "0.0.0.0" && a.CurrentIpAddress != "127.0.0.1")

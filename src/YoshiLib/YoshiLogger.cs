@@ -13,7 +13,7 @@ namespace YoshiLib {
 		/// Init must create this folder before the first write. Otherwise opening the log fails and
 		/// fileOut drops the record.
 		/// </summary>
-		public static string LOG_DIR = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName) + "\\Logs\\";
+		public static string LOG_DIR = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetModules()[0].FullyQualifiedName) + Path.DirectorySeparatorChar + "Logs" + Path.DirectorySeparatorChar;
 		public static string FilenameStart = "yoshiLog";
 		/// <summary>
 		/// Size in bytes at which the current log is closed and zipped.
@@ -199,7 +199,7 @@ namespace YoshiLib {
 				fs.Read(bytes, 0, bytes.Length);
 				fs.Close();
 
-				string newEntryName = filename.Substring(filename.LastIndexOf("\\")+1);
+				string newEntryName = filename.Substring(filename.LastIndexOf(Path.DirectorySeparatorChar)+1);
 
 				ZipEntry entry = new ZipEntry(newEntryName);
 				zos.PutNextEntry(entry);
@@ -256,7 +256,7 @@ namespace YoshiLib {
 				FileStream s = File.OpenRead(file);
 				byte[] bytes = new byte[s.Length];
 				s.Read(bytes, 0, bytes.Length);
-				string newEntryName = file.Substring(file.LastIndexOf("\\")+1);
+				string newEntryName = file.Substring(file.LastIndexOf(Path.DirectorySeparatorChar)+1);
 				
 				ZipEntry entry = new ZipEntry(newEntryName);
 				zos.PutNextEntry(entry);

@@ -85,9 +85,9 @@ namespace YoshiLib.YoshiGameControls
 			{
 				result			+= OpenNETCF.EnumEx.GetName(typeof(FruitType),f)+";";
 			}
-			// Every name is followed by ';', and the last character is cut so the string ends on a
-			// name.
-			return result.Substring(0,result.Length-1);
+			// Every name is followed by ';', and the trailing ';' is trimmed so the string ends on a
+			// name; an empty basket gives an empty string.
+			return result.TrimEnd(';');
 		}
 		public Color HighlightColour
 		{

@@ -1,0 +1,4 @@
+namespace AsynchronousSockets
+{
+	public delegate void ResponseEventhandler(object sender, AsyncMessage message);
+}

@@ -1,0 +1,62 @@
+using System.Collections;
+using System.IO;
+using Ndisuio;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// Job 2 (scan) and the NDISUIO rules it rests on, against the device stand-in. The driver is
+	/// the one the game's APScanner opened, so Game.Form comes first.
+	/// </summary>
+	public class NdisuioTests
+	{
+		[Fact]
+		public void ScanListsInfrastructureApsAndLosesOneThatLeaves()
+		{
+			Hashtable current = Game.Field<YoshiLib.Controller>(Game.Form, "controller").currentAps;
+			Game.SetAps("0a0000000101 -50 1 infra ScanYoshi", "0a0000000102 -60 0 infra ScanPlant",
+				"0a0000000103 -40 0 adhoc ScanPeer");
+			Assert.True(Game.WaitFor(() => current.ContainsKey("0a0000000101") && current.ContainsKey("0a0000000102"), 15000));
+			Assert.False(current.ContainsKey("0a0000000103"));
+
+			Game.SetAps("0a0000000101 -50 1 infra ScanYoshi");
+			Assert.True(Game.WaitFor(() => !current.ContainsKey("0a0000000102"), 15000));
+			Assert.True(current.ContainsKey("0a0000000101"));
+		}
+
+		[Fact]
+		public void BssidListReadsEntriesOfDifferentLengths()
+		{
+			Assert.NotNull(Game.Form);
+			// The entries' IEs differ with the SSID and with privacy, so each Length differs.
+			Game.SetAps("0A00000002AB -41 1 infra X", "# not an access point",
+				"0a0000000202 -82 0 adhoc A rather longer network name", "0a0000000203 -63 0 infra Mid");
+
+			AccessPoint[] aps = NdisuioManager.GetAPList();
+
+			Assert.Equal(3, aps.Length);
+			Assert.Equal("0a00000002ab X -41 1 Ndis802_11Infrastructure",
+				aps[0].MAC + " " + aps[0].SSID + " " + aps[0].SignalStrength + " " + aps[0].Privacy + " " + aps[0].InfrastructureMode);
+			Assert.Equal("0a0000000202 A rather longer network name -82 0 Ndis802_11IBSS",
+				aps[1].MAC + " " + aps[1].SSID + " " + aps[1].SignalStrength + " " + aps[1].Privacy + " " + aps[1].InfrastructureMode);
+			Assert.Equal("0a0000000203 Mid -63 0 Ndis802_11Infrastructure",
+				aps[2].MAC + " " + aps[2].SSID + " " + aps[2].SignalStrength + " " + aps[2].Privacy + " " + aps[2].InfrastructureMode);
+		}
+
+		[Fact]
+		public void AdaptorNamesEndAtNoMoreItems()
+		{
+			Assert.NotNull(Game.Form);
+			Assert.Equal(new[] { "WLAN1" }, NdisuioManager.AdaptorNames);
+		}
+
+		[Fact]
+		public void RefusedOidGivesIOExceptionWithTheErrorText()
+		{
+			Assert.NotNull(Game.Form);
+			IOException e = Assert.Throws<IOException>(() => NdisuioManager.SSID = new string('x', 33));
+			Assert.Equal("WiFiMan: The parameter is incorrect.", e.Message);
+		}
+	}
+}
