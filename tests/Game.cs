@@ -196,7 +196,8 @@ namespace Tests
 			try
 			{
 				forms = new Form[Application.OpenForms.Count];
-				Application.OpenForms.CopyTo(forms, 0);
+				for (int i = 0; i < forms.Length; i++)
+					forms[i] = Application.OpenForms[i];
 			}
 			catch (Exception)
 			{

@@ -132,7 +132,7 @@ namespace FeedingYoshi
 
 			label1 = new Label();
 			label1.Location = new System.Drawing.Point(0, 16);
-			label1.Size = new System.Drawing.Size(240, 20);
+			label1.Size = new System.Drawing.Size(80, 20);
 			label1.Text = "Username ";
 
 			this.usernameTextBox.Location = new System.Drawing.Point(80, 16);

@@ -281,7 +281,7 @@ namespace Ndisuio
 		}
 
 		/// <summary>
-		/// Set-only. A failure throws IOException carrying the system message.
+		/// A failure throws IOException carrying the system message.
 		/// </summary>
 		public static NDIS_802_11_NETWORK_INFRASTRUCTURE NetworkMode
 		{
