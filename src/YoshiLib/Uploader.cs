@@ -58,7 +58,7 @@ namespace YoshiLib
 					if (!running) break;
 					try {
 						ftpFactory.upload(file);
-						string filename = file.Substring(file.LastIndexOf("\\")+1);
+						string filename = file.Substring(file.LastIndexOf(Path.DirectorySeparatorChar)+1);
 						// The local copy is deleted only when the server reports a nonzero size
 						// for the uploaded file name.
 						if (ftpFactory.getFileSize(filename) > 0) {
