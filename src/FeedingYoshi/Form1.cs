@@ -163,7 +163,8 @@ namespace FeedingYoshi
 
 			serv = new FeedingYoshi.WebReference.Service1();
 
-			
+			// The panels fill Width x Height as on the device, where the menu bar is outside the form.
+			this.ClientSize = this.Size;
 		}
 
 		public void DisableDisplayToday()
@@ -586,6 +587,8 @@ namespace FeedingYoshi
 			this.Controls.Add( this.scoreLabel );
 			this.Menu = mainMenu1;
 			this.Text = "FeedingYoshi";
+			// The device's form: 240 wide, 294 high under the task bar.
+			this.Size = new System.Drawing.Size(240, 294);
 
 		}
 		#endregion

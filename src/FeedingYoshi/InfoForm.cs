@@ -158,7 +158,7 @@ namespace FeedingYoshi
 			// An empty box leaves the stored name untouched rather than erasing it.
 			if(this.usernameTextBox.Text != "")
 				rk.SetValue("name", this.usernameTextBox.Text );
-			this.Visible = false;
+			this.Close();
 			rk.Close();
 		}
 

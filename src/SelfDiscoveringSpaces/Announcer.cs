@@ -78,6 +78,8 @@ namespace SelfDiscoveringSpaces
 		/// </summary>
 		public void Stop()
 		{
+			// Cleared before the lock too: Announce takes the lock again as soon as it lets it go.
+			announcing = false;
 			lock(this)
 			{
 				announcing = false;

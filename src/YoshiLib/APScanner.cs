@@ -149,6 +149,8 @@ namespace YoshiLib
 
 			StopScanning();
 
+			// Cleared before the lock too: Run takes threadLocker again as soon as it lets it go.
+			running=false;
 			lock(threadLocker)
 			{
 				running=false;

@@ -123,6 +123,9 @@ namespace YoshiLib
 					running = true;
 					waiter.Reset();
 					thread = new Thread(new ThreadStart(Run));
+					// A reply that stalls mid-body is not ended by Abort; it must not keep the
+					// process alive after Exit.
+					thread.IsBackground = true;
 					thread.Start();
 				}
 			}

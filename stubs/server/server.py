@@ -47,6 +47,8 @@ class Handler(BaseHTTPRequestHandler):
 		self.send_response(status)
 		self.send_header("Content-Type", ctype)
 		self.send_header("Content-Length", str(len(data)))
+		# One request a connection: Mono stalls now and then on a kept-alive proxy connection.
+		self.send_header("Connection", "close")
 		self.end_headers()
 		self.wfile.write(data)
 		self.log(status, detail)

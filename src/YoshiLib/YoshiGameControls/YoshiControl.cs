@@ -29,7 +29,7 @@ namespace YoshiLib.YoshiGameControls
 		private Button closeButton;
 
 		/// <summary>
-		/// False while Form1 connects: the Yoshi is not drawn and cannot be fed.
+		/// False while Form1 connects: the Yoshi is not drawn.
 		/// </summary>
 		private bool yoshiShown = false;
 		private ImageAttributes imageAttr = new ImageAttributes();
@@ -109,7 +109,7 @@ namespace YoshiLib.YoshiGameControls
 			wants.Clear();
 			wants.AddItems(yoshi.Wants);
 			wants.Visible = true;
-			ShowYoshi(true);
+			ShowYoshi(true, true);
 		}
 
 		/// <summary>
@@ -120,7 +120,7 @@ namespace YoshiLib.YoshiGameControls
 			nameLabel.Text = "";
 			stateLabel.Text = "Looking for the Yoshi...";
 			wants.Visible = false;
-			ShowYoshi(false);
+			ShowYoshi(false, false);
 		}
 
 		/// <summary>
@@ -137,7 +137,7 @@ namespace YoshiLib.YoshiGameControls
 			nameLabel.Text = "Zzz...";
 			stateLabel.Text = "This Yoshi is asleep. Come back later.";
 			wants.Visible = false;
-			ShowYoshi(false);
+			ShowYoshi(true, false);
 		}
 
 		/// <summary>
@@ -158,11 +158,14 @@ namespace YoshiLib.YoshiGameControls
 			get { return this.Parent != null && this.Parent.InvokeRequired; }
 		}
 
-		private void ShowYoshi(bool shown)
+		/// <summary>
+		/// Only an awake Yoshi can be fed or give a seed.
+		/// </summary>
+		private void ShowYoshi(bool shown, bool awake)
 		{
 			yoshiShown = shown;
-			feedButton.Enabled = shown;
-			seedButton.Enabled = shown;
+			feedButton.Enabled = awake;
+			seedButton.Enabled = awake;
 			this.Invalidate();
 		}
 
