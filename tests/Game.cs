@@ -257,6 +257,17 @@ namespace Tests
 
 		void Serve(TcpClient c)
 		{
+			try
+			{
+				Answer(c);
+			}
+			catch (Exception)
+			{
+			}
+		}
+
+		void Answer(TcpClient c)
+		{
 			using (c)
 			{
 				NetworkStream s = c.GetStream();

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading;
 using ICSharpCode.SharpZipLib.Zip;
@@ -57,11 +56,14 @@ namespace Tests
 					uploaded = Regex.Match(body, "<filename>(.*)</filename>").Groups[1].Value;
 				return Tuple.Create(200, UploadTrue);
 			};
+			// A restarted poller asks one interval later: a short one here.
+			Game.SetField(Updater, "POLL_INTERVAL", 100);
 			Updater.Poller.Start();
 
 			Assert.True(Game.WaitFor(() => resumed));
 			Game.Web.Handler = (m, u, b) => Tuple.Create(503, "");
-			Assert.Equal("YoshiPlayer", Arg(scoreUrl, "name"));
+			Game.SetField(Updater, "POLL_INTERVAL", 30000);
+			Assert.Equal((string)Microsoft.Win32.Registry.LocalMachine.OpenSubKey("Software\\FeedingYoshi").GetValue("name"), Uri.UnescapeDataString(Arg(scoreUrl, "name")));
 			string mac = Arg(scoreUrl, "mac");
 			Assert.Equal("0a1b2c3d4e5f", Regex.Replace(mac, "[^0-9a-fA-F]", "").ToLower());
 			Assert.EndsWith(",25", Encryption.GetDecodedString(Arg(scoreUrl, "code"), mac));
@@ -177,9 +179,12 @@ namespace Tests
 				}
 				return Tuple.Create(503, "");
 			};
+			// A restarted poller asks one interval later: a short one here.
+			Game.SetField(Updater, "POLL_INTERVAL", 100);
 			Updater.Poller.Start();
 			Assert.True(Game.WaitFor(() => uploads == 1));
 			form.Abort();
+			Game.SetField(Updater, "POLL_INTERVAL", 30000);
 
 			Thread.Sleep(1000);
 			Assert.Equal(1, polls);

@@ -8,7 +8,7 @@ namespace YoshiLib
 	/// <summary>
 	/// Watches for the internet by asking a url. Initialize starts the poller; on the first good
 	/// reply the poller stops itself and OnGotInternet is raised on its thread. Poller.Start
-	/// polls again, Stop ends polling for good.
+	/// polls again from one interval later, Stop ends polling for good.
 	/// </summary>
 	public class AppUpdater
 	{
@@ -50,7 +50,7 @@ namespace YoshiLib
 		/// </summary>
 		public void Initialize()
 		{
-			poller.Start();
+			poller.Start(false);
 		}
 
 		/// <summary>
@@ -89,7 +89,7 @@ namespace YoshiLib
 		}
 
 		/// <summary>
-		/// Asks the url at once and then every POLL_INTERVAL on its own thread, until a good reply
+		/// Asks the url (at once, or after one interval on a restart) and then every POLL_INTERVAL on its own thread, until a good reply
 		/// or Stop.
 		/// </summary>
 		public class InternetPoller
@@ -100,6 +100,7 @@ namespace YoshiLib
 			private object locker = new object();
 			private bool running = false;
 			internal WebRequest req;
+			private bool waitFirst;
 
 			internal InternetPoller(AppUpdater updater)
 			{
@@ -107,9 +108,16 @@ namespace YoshiLib
 			}
 
 			/// <summary>
-			/// Starts polling; if it is already waiting between asks, it asks at once.
+			/// Polling again after a good reply: the first ask comes one interval later, so a
+			/// reachable server is not asked back to back. If it is already waiting between asks,
+			/// it asks at once.
 			/// </summary>
 			public void Start()
+			{
+				Start(true);
+			}
+
+			internal void Start(bool waitFirst)
 			{
 				lock (locker)
 				{
@@ -121,6 +129,7 @@ namespace YoshiLib
 						return;
 					}
 					running = true;
+					this.waitFirst = waitFirst;
 					waiter.Reset();
 					thread = new Thread(new ThreadStart(Run));
 					// A reply that stalls mid-body is not ended by Abort; it must not keep the
@@ -149,6 +158,8 @@ namespace YoshiLib
 
 			private void Run()
 			{
+				if (waitFirst)
+					waiter.WaitOne(updater.POLL_INTERVAL, false);
 				while (!updater.stopped)
 				{
 					bool good = updater.gotInternet(this);
