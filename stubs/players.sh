@@ -11,8 +11,9 @@
 #   stubs/players.sh stop    end both and remove the namespaces
 #
 # PLAYERS_DIR (default /tmp/yoshi-players) holds player1/ and player2/, each with app/ (the copy),
-# registry/, home/, out.log (the game's output) and, as working folder, aps.txt (access points in
-# range, WLAN_SCAN format). BUILD_DIR defaults to src/bin/Debug/net48.
+# registry/, home/, out.log (the game's output) and aps.txt (its WLAN_SCAN: the access points in
+# its range, empty at first). It is also the player's working folder. BUILD_DIR defaults to
+# src/bin/Debug/net48.
 
 here=$(cd "$(dirname "$0")" && pwd)
 build=${BUILD_DIR:-$here/../src/bin/Debug/net48}
@@ -47,7 +48,7 @@ start_players() {
 		# The players' own databases and logs are not overwritten by the copy.
 		tar -C "$build" --exclude='*.dat' --exclude=./Logs -cf - . | tar -C "$d/app" -xf -
 		(cd "$d" && exec ip netns exec "yoshi$n" env DEVICE_ID="PLAYER000000$n" WLAN_MAC="02a0b0c0d00$n" \
-			WLAN_INTERFACE=wlan0 MONO_REGISTRY_PATH="$d/registry" HOME="$d/home" \
+			WLAN_INTERFACE=wlan0 WLAN_SCAN="$d/aps.txt" MONO_REGISTRY_PATH="$d/registry" HOME="$d/home" \
 			mono "$d/app/FeedingYoshi.exe" >"$d/out.log" 2>&1) &
 		echo "player $n: pid $!, 10.77.0.$n, DEVICE_ID PLAYER000000$n, folder $d"
 	done

@@ -117,22 +117,25 @@ namespace Tests
 		public void PlayersFindEachOtherByBroadcast()
 		{
 			Game.Init();
-			Ip("netns add yoshitest1");
-			Ip("netns add yoshitest2");
+			// Two namespaces of this process's own, joined like the two players of stubs/players.sh.
+			string ns = "yoshitest" + Process.GetCurrentProcess().Id;
+			Ip("netns add " + ns + "a");
+			Ip("netns add " + ns + "b");
 			try
 			{
-				Ip("link add ytest0 netns yoshitest1 type veth peer name ytest0 netns yoshitest2");
+				Ip("link add ytest0 netns " + ns + "a type veth peer name ytest0 netns " + ns + "b");
 				for (int n = 1; n <= 2; n++)
 				{
-					Ip("-n yoshitest" + n + " addr add 10.77.0." + n + "/16 dev ytest0");
-					Ip("-n yoshitest" + n + " link set ytest0 up");
-					Ip("-n yoshitest" + n + " link set lo up");
+					string side = " -n " + ns + (n == 1 ? "a" : "b");
+					Ip(side + " addr add 10.77.0." + n + "/16 dev ytest0");
+					Ip(side + " link set ytest0 up");
+					Ip(side + " link set lo up");
 				}
 				// Names an interface only the two namespaces have.
 				Environment.SetEnvironmentVariable("WLAN_INTERFACE", "ytest0");
 				Peer found = null;
 				Discoverer discoverer = null;
-				InNamespace("yoshitest2", delegate
+				InNamespace(ns + "b", delegate
 				{
 					discoverer = new Discoverer();
 					discoverer.YOSHI = true;
@@ -144,11 +147,13 @@ namespace Tests
 				record.Entries["0"] = "Apple";
 				Announcer announcer = new Announcer();
 				announcer.AddAnnouncement(new BroadcastMessage("BOBDEVICE0001", "YoshiPeer", 11001, record));
-				InNamespace("yoshitest1", announcer.Start);
+				InNamespace(ns + "a", announcer.Start);
 
 				Assert.True(Game.WaitFor(() => found != null));
-				announcer.Stop();
-				InNamespace("yoshitest2", discoverer.Stop);
+				// Stop waits for the announce thread's lock, which that thread takes again at once
+				// after each pass: it can take long here, so it goes on aside.
+				new Thread(announcer.Stop) { IsBackground = true }.Start();
+				InNamespace(ns + "b", discoverer.Stop);
 				Assert.Equal("BOBDEVICE0001", found.ID);
 				Assert.Equal("10.77.0.1", found.IPAddress.ToString());
 				Assert.Equal("bob", found.TextRecord.Entries["user"]);
@@ -157,8 +162,8 @@ namespace Tests
 			finally
 			{
 				Environment.SetEnvironmentVariable("WLAN_INTERFACE", null);
-				Process.Start("ip", "netns del yoshitest1").WaitForExit();
-				Process.Start("ip", "netns del yoshitest2").WaitForExit();
+				Process.Start("ip", "netns del " + ns + "a").WaitForExit();
+				Process.Start("ip", "netns del " + ns + "b").WaitForExit();
 			}
 		}
 
