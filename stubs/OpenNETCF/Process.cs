@@ -1,5 +1,6 @@
 // Stands in for OpenNETCF.Diagnostics.Process (OpenNETCF Smart Device Framework): Start, handed
-// on to System.Diagnostics.Process with the device path's '\\' turned into '/'.
+// on to System.Diagnostics.Process with the device path's '\\' turned into '/'; a document alone
+// goes to xdg-open.
 using System;
 
 namespace OpenNETCF.Diagnostics
@@ -10,9 +11,13 @@ namespace OpenNETCF.Diagnostics
 		{
 		}
 
+		/// <summary>
+		/// A document opens in the desktop's program for it: Mono's shell execute finds xdg-open
+		/// but does not hand it the document, so this does.
+		/// </summary>
 		public static System.Diagnostics.Process Start(string fileName)
 		{
-			return System.Diagnostics.Process.Start(fileName.Replace('\\', '/'));
+			return System.Diagnostics.Process.Start("xdg-open", "\"" + fileName.Replace('\\', '/') + "\"");
 		}
 
 		public static System.Diagnostics.Process Start(string fileName, string arguments)
