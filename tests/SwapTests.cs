@@ -117,7 +117,8 @@ namespace Tests
 		public void PlayersFindEachOtherByBroadcast()
 		{
 			Game.Init();
-			// Two namespaces of this process's own, joined like the two players of stubs/players.sh.
+			// Two namespaces of this process's own, joined like the two players of stubs/players.sh
+			// but on a /24, whose broadcast address 10.77.0.255 keeps the zero octet.
 			string ns = "yoshitest" + Process.GetCurrentProcess().Id;
 			Ip("netns add " + ns + "a");
 			Ip("netns add " + ns + "b");
@@ -127,7 +128,7 @@ namespace Tests
 				for (int n = 1; n <= 2; n++)
 				{
 					string side = " -n " + ns + (n == 1 ? "a" : "b");
-					Ip(side + " addr add 10.77.0." + n + "/16 dev ytest0");
+					Ip(side + " addr add 10.77.0." + n + "/24 dev ytest0");
 					Ip(side + " link set ytest0 up");
 					Ip(side + " link set lo up");
 				}
@@ -143,20 +144,24 @@ namespace Tests
 					discoverer.Start();
 				});
 				TextRecord record = new TextRecord();
-				record.Entries["user"] = "bob";
+				record.Entries["user"] = "Zo\u00eb";
 				record.Entries["0"] = "Apple";
 				Announcer announcer = new Announcer();
 				announcer.AddAnnouncement(new BroadcastMessage("BOBDEVICE0001", "YoshiPeer", 11001, record));
 				InNamespace(ns + "a", announcer.Start);
 
 				Assert.True(Game.WaitFor(() => found != null));
+				// Six more passes leave no sockets open behind them.
+				int fds = Directory.GetFiles("/proc/self/fd").Length;
+				Thread.Sleep(3000);
+				Assert.InRange(Directory.GetFiles("/proc/self/fd").Length, 0, fds + 2);
 				// Stop waits for the announce thread's lock, which that thread takes again at once
 				// after each pass: it can take long here, so it goes on aside.
 				new Thread(announcer.Stop) { IsBackground = true }.Start();
 				InNamespace(ns + "b", discoverer.Stop);
 				Assert.Equal("BOBDEVICE0001", found.ID);
 				Assert.Equal("10.77.0.1", found.IPAddress.ToString());
-				Assert.Equal("bob", found.TextRecord.Entries["user"]);
+				Assert.Equal("Zo\u00eb", found.TextRecord.Entries["user"]);
 				Assert.Equal("Apple", found.TextRecord.Entries["0"]);
 			}
 			finally

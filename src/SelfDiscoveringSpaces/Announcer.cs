@@ -109,19 +109,17 @@ namespace SelfDiscoveringSpaces
 		}
 
 
-		private IPAddress BroadCastToSubnet(IPAddress subnet)
+		private IPAddress BroadCastToSubnet(IPAddress subnet, IPAddress mask)
 		{
 			string[] byteStrings = subnet.ToString().Split(".".ToCharArray());
+			string[] maskBytes = mask.ToString().Split(".".ToCharArray());
 			
 			string subnetAddress = "";
 			for (int i=0; i< byteStrings.Length; i++)
 			{
 				if(i > 0)
 					subnetAddress += ".";
-				if(!byteStrings[i].Equals("0"))
-					subnetAddress += byteStrings[i];
-				else 
-					subnetAddress += "255";
+				subnetAddress += int.Parse(byteStrings[i]) | (255 - int.Parse(maskBytes[i]));
 			}
 			return IPAddress.Parse(subnetAddress);
 		}
@@ -143,10 +141,11 @@ namespace SelfDiscoveringSpaces
 
 						foreach(OpenNETCF.Net.Adapter a in adapters)
 						{
-							foreach(BroadcastMessage m in announcements)
+							foreach(BroadcastMessage m in announcements.ToArray())
 							{
 								byte[] mbytes = m.ToBytes();
 
+								announceClient.Close();
 								this.announceClient = new UdpClient();
 								announceClient.EnableBroadcast = true;
 								
@@ -154,7 +153,7 @@ namespace SelfDiscoveringSpaces
 								if(a.CurrentIpAddress != "0.0.0.0" && a.CurrentIpAddress != "127.0.0.1")
 								{
 									IPAddress currSubnet = CurrentSubnet(IPAddress.Parse(a.CurrentIpAddress), IPAddress.Parse(a.CurrentSubnetMask));
-									IPAddress currSubnetBroadcast = BroadCastToSubnet(currSubnet);
+									IPAddress currSubnetBroadcast = BroadCastToSubnet(currSubnet, IPAddress.Parse(a.CurrentSubnetMask));
 
 									announceClient.Send(mbytes, mbytes.Length, new IPEndPoint(currSubnetBroadcast, Constants.BROADCAST_PORT) );
 								}

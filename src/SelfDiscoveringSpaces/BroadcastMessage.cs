@@ -108,10 +108,8 @@ namespace SelfDiscoveringSpaces
 		/// <returns></returns>
 		public byte[] ToBytes()
 		{
-			// Survives a round trip only while every byte is below 128, because ASCII turns higher
-			// values into '?'. A field of 128 bytes or more gets a two-byte length prefix that is
-			// lost this way.
-			return Encoding.ASCII.GetBytes(ToBinaryString());
+			// One byte a character, so length prefixes and non-ASCII text survive the round trip.
+			return Encoding.GetEncoding("iso-8859-1").GetBytes(ToBinaryString());
 		}
 
 		/// <summary>
@@ -121,7 +119,7 @@ namespace SelfDiscoveringSpaces
 		/// <returns></returns>
 		public static BroadcastMessage FromBytes(byte[] bytes)
 		{
-			return FromBinaryString(Encoding.ASCII.GetString(bytes, 0, bytes.Length));
+			return FromBinaryString(Encoding.GetEncoding("iso-8859-1").GetString(bytes, 0, bytes.Length));
 		}
 
 		/// <summary>
@@ -130,8 +128,8 @@ namespace SelfDiscoveringSpaces
 		/// <returns></returns>
 		public string ToBinaryString()
 		{
-			// BinaryWriter adds each length prefix, and the bytes are then decoded as UTF-8 text
-			// to carry them as a string.
+			// BinaryWriter adds each length prefix, and the bytes are then read as Latin-1 text,
+			// one character a byte, to carry them as a string.
 			MemoryStream ms = new MemoryStream();
 			BinaryWriter writer = new BinaryWriter(ms);
 			writer.Write(id);
@@ -140,7 +138,7 @@ namespace SelfDiscoveringSpaces
 			writer.Write(textRecord.ToBinaryString());
 			writer.Flush();
 			ms.Seek(0,0);
-			StreamReader reader = new StreamReader(ms);
+			StreamReader reader = new StreamReader(ms, Encoding.GetEncoding("iso-8859-1"));
 			string str = reader.ReadToEnd();
 			reader.Close();
 			writer.Close();
@@ -157,7 +155,7 @@ namespace SelfDiscoveringSpaces
 			// Must read the fields in the order ToBinaryString writes them. Short input throws
 			// EndOfStreamException, and a non-numeric port throws FormatException.
 			MemoryStream ms = new MemoryStream();
-			StreamWriter sw = new StreamWriter(ms);
+			StreamWriter sw = new StreamWriter(ms, Encoding.GetEncoding("iso-8859-1"));
 			sw.Write(str);
 			sw.Flush();
 			ms.Seek(0,0);

@@ -63,7 +63,10 @@ namespace SelfDiscoveringSpaces
 		/// </summary>
 		public void ForgetAllPeers()
 		{
-			seenPeers.Clear();
+			lock(seenPeers)
+			{
+				seenPeers.Clear();
+			}
 		}
 
 		/// <summary>
@@ -96,6 +99,7 @@ namespace SelfDiscoveringSpaces
 				listening = false;
 				UdpClient c = new UdpClient();
 				c.Send(Constants.END_PACKET, Constants.END_PACKET.Length, "127.0.0.1", Constants.BROADCAST_PORT);
+				c.Close();
 			}
 		}
 
@@ -167,25 +171,28 @@ namespace SelfDiscoveringSpaces
 		/// </summary>
 		private void CheckPeerExistance(Peer peer)
 		{
-			TimedPeer np = new TimedPeer(peer);
-			int ind = seenPeers.IndexOf(np);
-			if(ind < 0)
+			lock(seenPeers)
 			{
-				// peer is new
-				seenPeers.Add(np);
-				if(PeerDiscovered != null)
-					PeerDiscovered(this, np.Peer);
-				return;
-			}
-			// peer has reappeared
-			((TimedPeer)seenPeers[ind]).Seen();
+				TimedPeer np = new TimedPeer(peer);
+				int ind = seenPeers.IndexOf(np);
+				if(ind < 0)
+				{
+					// peer is new
+					seenPeers.Add(np);
+					if(PeerDiscovered != null)
+						PeerDiscovered(this, np.Peer);
+					return;
+				}
+				// peer has reappeared
+				((TimedPeer)seenPeers[ind]).Seen();
 
-			// check for textrecord updates
-			if(TextRecordChanged != null && 
-				((TimedPeer)seenPeers[ind]).Peer.TextRecord.ToString() != peer.TextRecord.ToString())
-			{
-				((TimedPeer)seenPeers[ind]).Peer = peer;
-				TextRecordChanged(this, peer);
+				// check for textrecord updates
+				if(TextRecordChanged != null && 
+					((TimedPeer)seenPeers[ind]).Peer.TextRecord.ToString() != peer.TextRecord.ToString())
+				{
+					((TimedPeer)seenPeers[ind]).Peer = peer;
+					TextRecordChanged(this, peer);
+				}
 			}
 		}
 
@@ -203,17 +210,20 @@ namespace SelfDiscoveringSpaces
 				checkTime = DateTime.Now.AddMilliseconds(-Constants.PEER_TIMEOUT);
 				TimedPeer tp;
 				
-				for(int i=0; i<seenPeers.Count;i++)
+				lock(seenPeers)
 				{
-					tp = (TimedPeer) seenPeers[i];
-					// peer has been timed out
-					if(checkTime > tp.LastSeen)
+					for(int i=0; i<seenPeers.Count;i++)
 					{
-						seenPeers.RemoveAt(i);
-						if(PeerLost != null)
-							PeerLost(this, tp.Peer);
-						// Step back so the element that moved into slot i is not skipped.
-						i--;
+						tp = (TimedPeer) seenPeers[i];
+						// peer has been timed out
+						if(checkTime > tp.LastSeen)
+						{
+							seenPeers.RemoveAt(i);
+							if(PeerLost != null)
+								PeerLost(this, tp.Peer);
+							// Step back so the element that moved into slot i is not skipped.
+							i--;
+						}
 					}
 				}
 			} 

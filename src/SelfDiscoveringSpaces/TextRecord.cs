@@ -42,7 +42,7 @@ namespace SelfDiscoveringSpaces
 		/// <returns></returns>
 		public byte[] ToBytes()
 		{
-			return Encoding.ASCII.GetBytes(ToBinaryString());
+			return Encoding.GetEncoding("iso-8859-1").GetBytes(ToBinaryString());
 
 		}
 
@@ -54,7 +54,7 @@ namespace SelfDiscoveringSpaces
 		/// <returns></returns>
 		public static TextRecord FromBytes(byte[] bytes)
 		{
-			return FromBinaryString ( Encoding.ASCII.GetString(bytes, 0, bytes.Length) );
+			return FromBinaryString ( Encoding.GetEncoding("iso-8859-1").GetString(bytes, 0, bytes.Length) );
 		}
 
 		/// <summary>
@@ -65,18 +65,18 @@ namespace SelfDiscoveringSpaces
 		public static TextRecord FromBinaryString(string str)
 		{
 			MemoryStream ms = new MemoryStream();
-			StreamWriter sw = new StreamWriter(ms);
+			StreamWriter sw = new StreamWriter(ms, Encoding.GetEncoding("iso-8859-1"));
 			sw.Write(str);
 			sw.Flush();
 			ms.Seek(0,0);
 			BinaryReader reader = new BinaryReader(ms);
 			TextRecord ret = new TextRecord();
-			// PeekChar returns -1 at the end of the stream. Each entry is "key=value" and only the
-			// first two parts are kept, so a value containing '=' is cut there. An entry without
-			// '=' throws, and a repeated key keeps its last value.
+			// PeekChar returns -1 at the end of the stream. Each entry is "key=value", split at the
+			// first '=' only, so a value may contain '='. An entry without '=' throws, and a
+			// repeated key keeps its last value.
 			while(reader.PeekChar() >= 0)
 			{
-				string[] parts = reader.ReadString().Split('=');
+				string[] parts = reader.ReadString().Split("=".ToCharArray(), 2);
 				ret.Entries[ parts[0] ] = parts[1];
 			}
 			reader.Close();
@@ -101,7 +101,7 @@ namespace SelfDiscoveringSpaces
 			}
 			writer.Flush();
 			ms.Seek(0,0);
-			StreamReader reader = new StreamReader(ms);
+			StreamReader reader = new StreamReader(ms, Encoding.GetEncoding("iso-8859-1"));
 			string str = reader.ReadToEnd();
 			reader.Close();
 			writer.Close();
