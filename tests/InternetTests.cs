@@ -103,6 +103,48 @@ namespace Tests
 			}
 		}
 
+		[Fact]
+		public void LogWritersGoOnAfterAFailedOpenOrAFullFile()
+		{
+			Assert.NotNull(Game.Form);
+			YoshiLogger.CloseCurrentLog();
+			string dir = YoshiLogger.LOG_DIR;
+			YoshiLogger.LOG_DIR = Path.Combine(dir, "missing") + Path.DirectorySeparatorChar;
+			YoshiLogger.WriteLine("<test>lost</test>");
+			YoshiLogger.LOG_DIR = dir;
+			YoshiLogger.WriteLine("<test>kept</test>");
+			string log = Game.Field<string>(typeof(YoshiLogger), "currFile");
+			YoshiLogger.CloseCurrentLog();
+			Assert.Contains("<test>kept</test>", File.ReadAllText(log));
+
+			DebugWriter.FileOut = true;
+			DebugWriter.FileSizeLimit = 10;
+			try
+			{
+				DebugWriter.WriteLine("past the limit");
+				DebugWriter.Flush();
+			}
+			finally
+			{
+				DebugWriter.FileOut = false;
+				DebugWriter.FileSizeLimit = 500000;
+			}
+		}
+
+		[Fact]
+		public void OldLogsAreZippedPastALockedOne()
+		{
+			string[] logs = { Path.Combine(Game.Dir, "oldlog1.txt"), Path.Combine(Game.Dir, "oldlog2.txt") };
+			File.WriteAllText(logs[0], "<log>1</log>");
+			File.WriteAllText(logs[1], "<log>2</log>");
+			using (new FileStream(logs[1], FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+				YoshiLogger.CompressOldLogs(logs);
+			Assert.False(File.Exists(logs[0]));
+			Assert.True(File.Exists(logs[1]));
+			using (ZipFile z = new ZipFile(Path.Combine(Game.Dir, "oldlog1.zip")))
+				Assert.NotNull(z.GetEntry("oldlog1.txt"));
+		}
+
 		static bool ZipWith(string entry)
 		{
 			foreach (string zip in Directory.GetFiles(YoshiLogger.LOG_DIR, "*.zip"))

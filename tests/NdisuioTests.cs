@@ -26,6 +26,19 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ScannerStartsAgainAfterStop()
+		{
+			YoshiLib.Controller controller = Game.Field<YoshiLib.Controller>(Game.Form, "controller");
+			YoshiLib.APScanner scanner = Game.Field<YoshiLib.APScanner>(controller, "scanner");
+			scanner.Stop();
+			scanner.Start();
+			scanner.Start();
+			scanner.StartScanning();
+			Game.SetAps("0a0000000104 -50 1 infra Restarted");
+			Assert.True(Game.WaitFor(() => controller.currentAps.ContainsKey("0a0000000104"), 15000));
+		}
+
+		[Fact]
 		public void BssidListReadsEntriesOfDifferentLengths()
 		{
 			Assert.NotNull(Game.Form);

@@ -73,6 +73,22 @@ namespace Tests
 			Assert.Contains("00aabbccdd08", YoshiDatabase.GetDirtyMacs().ToArray());
 		}
 
+		/// <summary>
+		/// All 30 crops picked, then seeded again: the picks are sent, and so is the new seeding.
+		/// </summary>
+		[Fact]
+		public void ReseedOfAPlantationPickedBareIsSent()
+		{
+			Controller controller = Game.Field<Controller>(Game.Form, "controller");
+			APObject ap = new APObject("00aabbccdd07", "Job7Net", APType.Plantation);
+			ap.Crops = 30;
+			ap.Picked = 30;
+			ap.Reseed = true;
+			YoshiDatabase.AddOrUpdate(ap, true);
+			Game.Call(controller, "doUpdates");
+			Assert.False(YoshiDatabase.GetAPObject("00aabbccdd07").Reseed);
+		}
+
 		[Fact]
 		public void NameSetInInformationIsTheOneTheGameBroadcasts()
 		{

@@ -213,6 +213,37 @@ namespace Tests
 			}
 		}
 
+		/// <summary>
+		/// Bob is at this device's own address, so the game reads its own broadcast as bob's device would.
+		/// </summary>
+		[Fact]
+		public void AskingStopsThePeersScanningForHalfAMinute()
+		{
+			SwapString asking = Game.Field<SwapString>(Controller, "swapstring");
+			Game.SetField(asking, "ResponseTimeOut", 1000);
+			asking.Close();
+			TextRecord sent = null;
+			SwapTimedOut timedOut = (s, p) => sent = TextRecord.FromBinaryString(Game.Field<BroadcastMessage>(Controller, "bm").TextRecord.ToBinaryString());
+			Controller.SwapTimedOut += timedOut;
+			try
+			{
+				Game.Message(() => Controller.Swap(Bob(), new FruitType[0], new[] { FruitType.Pear }));
+				Assert.True(Game.WaitFor(() => sent != null));
+			}
+			finally
+			{
+				Controller.SwapTimedOut -= timedOut;
+				Controller.initSwapString();
+			}
+			APScanner scanner = Game.Field<APScanner>(Controller, "scanner");
+			Peer alice = new Peer("ALICEDEVICE01", "YoshiPeer", 11001, sent, IPAddress.Loopback);
+			Game.Call(Controller, "discoverer_PeerDiscovered", null, alice);
+			Game.Call(Controller, "discoverer_TextRecordChanged", null, alice);
+			Game.Call(Controller, "discoverer_PeerLost", null, alice);
+			Assert.False(Game.Field<bool>(scanner, "scanning"));
+			Assert.True(Game.WaitFor(() => Game.Field<bool>(scanner, "scanning"), 35000));
+		}
+
 		[Fact]
 		public void AMalformedRequestIsAnsweredInvalid()
 		{

@@ -85,8 +85,8 @@ namespace YoshiLib
                 Ndisuio.NdisuioManager.CurrentDevice = wpf.chosenAdapter;
             }
 
-			string[] adapters = Ndisuio.NdisuioManager.AdaptorNames;
-			Ndisuio.NdisuioManager.CurrentDevice = adapters[0] + '\0';
+			if (wififound)
+				Ndisuio.NdisuioManager.CurrentDevice = Ndisuio.NdisuioManager.CurrentDevice + '\0';
 
 			waiter = new AutoResetEvent(false);
 			scanwaiter = new ManualResetEvent(false);
@@ -134,6 +134,8 @@ namespace YoshiLib
 			if (running)
 				return;
 
+			running=true;
+			runningThread = new Thread(new ThreadStart(Run));
 			runningThread.Start();
 		}
 
@@ -261,10 +263,10 @@ namespace YoshiLib
 
 			addr[0] = 192;
 			// deviceId must be at least 15 characters or Substring throws. Each octet is a
-			// 5-character slice hashed modulo 253, e.g. hash 1000 gives 241.
-			addr[1]=deviceId.Substring(0,5).GetHashCode()%253;
-			addr[2]=deviceId.Substring(5,5).GetHashCode()%253;
-			addr[3]=deviceId.Substring(10,5).GetHashCode()%253;
+			// 5-character slice hashed modulo 253 and made positive, e.g. hash 1000 or -1000 gives 241.
+			addr[1]=Math.Abs(deviceId.Substring(0,5).GetHashCode()%253);
+			addr[2]=Math.Abs(deviceId.Substring(5,5).GetHashCode()%253);
+			addr[3]=Math.Abs(deviceId.Substring(10,5).GetHashCode()%253);
 
 			string text="";
 			string ipaddr="";
@@ -304,8 +306,6 @@ namespace YoshiLib
 		/// </summary>
 		private void Run()
 		{
-			running=true;
-
 			while (running)
 			{
 				lock(threadLocker)

@@ -124,7 +124,7 @@ namespace YoshiLib {
 
             TextRecord tr = getBasketTextRecord();
 
-            RegistryKey rkk = Registry.LocalMachine.CreateSubKey("\\Software\\FeedingYoshi");
+            RegistryKey rkk = Registry.LocalMachine.CreateSubKey("Software\\FeedingYoshi");
             string name = (string)rkk.GetValue("name", "YoshiPlayer");
             rkk.Close();
 
@@ -305,6 +305,7 @@ namespace YoshiLib {
         private void updateDirty()
         {
             ArrayList dirties = YoshiDatabase.GetDirtyMacs();
+            if (dirties == null) return;
 
             foreach (string mac in dirties)
             {
@@ -332,6 +333,7 @@ namespace YoshiLib {
                            if (apo.Picked > 0)
                             {
                                 PhpFaker.PickedFruit(apo.Mac, apo.Picked);
+                                db_ap2.Crops -= apo.Picked;
                                 apo.Picked = 0;
                             }
                         }
@@ -392,12 +394,14 @@ namespace YoshiLib {
             {
                 RegistryKey sk = Registry.LocalMachine.CreateSubKey("Software\\FeedingYoshi");
                 string value = (string)sk.GetValue("Version", "0");
+                sk.Close();
                 return Int64.Parse(value);
             }
             set
             {
                 RegistryKey sk = Registry.LocalMachine.CreateSubKey("Software\\FeedingYoshi");
                 sk.SetValue("Version", value + "");
+                sk.Close();
             }
         }
 
@@ -485,7 +489,7 @@ namespace YoshiLib {
            if (PeerUpdate != null)
                 PeerUpdate(this, peer);
 
-           string ip = (string)peer.TextRecord.Entries["stopscanning"];
+           string ip = (string)peer.TextRecord.Entries["scanstop"];
            if (ip == null) return;
             IPHostEntry myhost = Dns.Resolve(Dns.GetHostName());
             foreach (IPAddress address in myhost.AddressList)
@@ -515,6 +519,7 @@ namespace YoshiLib {
             }
             if (!textRecThreadRunning) return;
             textRecThreadRunning = false;
+            scanner.StartScanning();
         }
         #region scanner
         public bool FindStrongestAP
@@ -533,8 +538,7 @@ namespace YoshiLib {
 
         public void Swap(Peer reciever, FruitType[] give, FruitType[] want)
         {
-            bm.TextRecord.Entries.Add("stopscanning", reciever.IPAddress.ToString());
-            recalculateBroadcast();
+            RequestStopScanning(reciever.IPAddress.ToString());
             scanner.StopScanning();
 
             string sgive = "", swant = "";
@@ -555,8 +559,7 @@ namespace YoshiLib {
             YoshiLogger.WriteLine("<swapReq>" + YoshiLogger.LogSwapMessage(new SwapMessage(mypeer, reciever, swant, sgive, "false")) + "</swapReq>");
             swapstring.SwapRequest(mypeer, reciever, sgive, swant);
 
-            bm.TextRecord.Entries.Remove("stopscanning");
-            recalculateBroadcast();
+            ClearStopScanRequest();
             scanner.StartScanning();
         }
 

@@ -23,6 +23,8 @@ namespace YoshiLib
         {
             if (fileStream != null) {
                 fileStream.Close();
+                fileStream = null;
+                currFile = null;
             }
         }
 
@@ -58,8 +60,9 @@ namespace YoshiLib
         private static void fileOut(string message)
         {
             if (currFile == null) {
-                currFile = FilenameStart + DateTime.Now.Ticks + ".txt";
-                fileStream = new StreamWriter(currFile, false);
+                string name = FilenameStart + DateTime.Now.Ticks + ".txt";
+                fileStream = new StreamWriter(name, false);
+                currFile = name;
                 fileStream.AutoFlush = true;
                 fileInfo = new FileInfo(currFile);
             }
@@ -72,6 +75,7 @@ namespace YoshiLib
             if (fileInfo.Length >= FileSizeLimit)
             {
                 fileStream.Close();
+                fileStream = null;
                 currFile = null;
             }
         }

@@ -24,7 +24,7 @@ namespace YoshiLib
 			// Redraw until the fruit's name does not end in "seed", so seeds are never offered.
 			do {
 				Array values = EnumEx.GetValues(typeof(FruitType));
-				int idx = random.Next(values.Length - 1);
+				int idx = random.Next(values.Length);
 				result = (FruitType)values.GetValue(idx);
 				name = result.ToString();
 			} while (name.EndsWith("seed"));

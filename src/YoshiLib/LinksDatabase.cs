@@ -96,7 +96,10 @@ namespace YoshiLib
 			
 			string k = (string)linksbpt.FirstKey();
 			if (k == null)
+			{
+				Close();
 				return res;
+			}
 			AccessPointLink b = AccessPointLink.FromByteArray(k.Substring(0, 12), 
 				k.Substring(12, 12), linksbpt[k]);
 			res[k] = b;
@@ -146,7 +149,10 @@ namespace YoshiLib
 			GetConnection();
 
 			if (!linksbpt.ContainsKey(fromMac + toMac))
+			{
+				Close();
 				return null;
+			}
 
 			byte[] res = linksbpt[fromMac + toMac];
 			Close();

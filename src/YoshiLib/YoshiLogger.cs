@@ -57,7 +57,7 @@ namespace YoshiLib {
 		public static void FilesUploaded(string[] files) {
 			string filestr = "";
 			for (int i=0;i<files.Length;i++) {
-				if (i < 0) {
+				if (i > 0) {
 					filestr += "<li>"+files[i];
 				} else {
 					filestr += files[i];
@@ -147,9 +147,10 @@ namespace YoshiLib {
 					MacAddress mac = NdisuioManager.PhysicalAddress();
 					// The name is the prefix, the adapter MAC and the current ticks, so each new
 					// log gets a fresh name.
-					currFile = LOG_DIR + FilenameStart + mac +  DateTime.Now.Ticks + ".txt";
+					string name = LOG_DIR + FilenameStart + mac +  DateTime.Now.Ticks + ".txt";
 
-					fileStream = new StreamWriter(currFile, false);
+					fileStream = new StreamWriter(name, false);
+					currFile = name;
 					// AutoFlush pushes each write to the file, so fileInfo.Refresh sees the real
 					// length.
 					fileStream.AutoFlush = true;
@@ -253,7 +254,13 @@ namespace YoshiLib {
 			zos.SetLevel(5);
 
 			foreach (string file in txtFiles) {
-				FileStream s = File.OpenRead(file);
+				FileStream s;
+				try {
+					s = File.OpenRead(file);
+				} catch {
+					// A log that is locked or unreadable is kept for a later run.
+					continue;
+				}
 				byte[] bytes = new byte[s.Length];
 				s.Read(bytes, 0, bytes.Length);
 				string newEntryName = file.Substring(file.LastIndexOf(Path.DirectorySeparatorChar)+1);
