@@ -132,6 +132,7 @@ namespace YoshiLib {
 			// null. Keys come back in the tree's key order.
 			string key = dirtybpt.FirstKey();
 			if (key == null) {
+				Close();
 				return null;
 			}
 			counter++;
@@ -163,6 +164,7 @@ namespace YoshiLib {
 			string key = yoshibpt.FirstKey();
 			// An empty store gives an empty table, unlike GetDirtyMacs, which gives null.
 			if (key == null) {
+				Close();
 				return aps;
 			}
 			APObject ap = APObject.FromByteArray(key, yoshibpt[key]);
@@ -265,6 +267,7 @@ namespace YoshiLib {
 			GetConnection();
 			// An unknown mac gives null.
 			if (!yoshibpt.ContainsKey(mac)) {
+				Close();
 				return null;
 			}
 
