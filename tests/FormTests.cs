@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Diagnostics;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
@@ -9,6 +10,7 @@ using FeedingYoshi;
 using SelfDiscoveringSpaces;
 using Xunit;
 using YoshiLib;
+using YoshiLib.Animation;
 using YoshiLib.Helpers;
 
 namespace Tests
@@ -194,6 +196,36 @@ namespace Tests
 			}
 			string log = Directory.GetFiles(Path.Combine(dir, "Logs"), "*.txt").Single();
 			Assert.EndsWith("</log>", File.ReadAllText(log).TrimEnd());
+		}
+
+		/// <summary>
+		/// An animation made from a film strip file (frames 4 wide, the left half of the first one in
+		/// the transparency colour), resized through Width and Height and painted over white.
+		/// </summary>
+		[Fact]
+		public void FilmStripAnimationKeysOutTheTransparencyAndFillsItsNewSize()
+		{
+			string strip = Path.Combine(Game.Dir, "strip.png");
+			using (Bitmap b = new Bitmap(8, 2))
+			{
+				using (Graphics g = Graphics.FromImage(b))
+				using (Brush key = new SolidBrush(AnimationControl.TRANSPARENCY))
+				{
+					g.Clear(Color.Red);
+					g.FillRectangle(key, 0, 0, 2, 2);
+				}
+				b.Save(strip, ImageFormat.Png);
+			}
+			using (AnimationControl a = new AnimationControl(strip, 4, 100))
+			using (Bitmap shot = new Bitmap(40, 10))
+			using (Graphics g = Graphics.FromImage(shot))
+			{
+				a.Width = 40;
+				a.Height = 10;
+				g.Clear(Color.White);
+				Game.Call(a, "OnPaint", new PaintEventArgs(g, a.ClientRectangle));
+				Assert.Equal(new[] { Color.White.ToArgb(), Color.Red.ToArgb() }, new[] { shot.GetPixel(5, 5).ToArgb(), shot.GetPixel(30, 5).ToArgb() });
+			}
 		}
 
 		[Fact]

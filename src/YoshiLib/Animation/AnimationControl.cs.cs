@@ -36,7 +36,7 @@ namespace YoshiLib.Animation
 
 		public AnimationControl ()
 		{
-			this.buffer = new Bitmap(this.Width, this.Height);
+			this.buffer = new Bitmap(Math.Max(this.Width, 1), Math.Max(this.Height, 1));
 			this.imageAttr = new ImageAttributes();
 			this.imageAttr.SetColorKey(TRANSPARENCY,TRANSPARENCY);
 			this.timer = new Timer();
@@ -48,7 +48,9 @@ namespace YoshiLib.Animation
 		{
 			this.filmStripImage = new Bitmap(filmStripName);
 			this.frameWidth = frameWidth;
-			this.buffer = new Bitmap(this.Width, this.Height);
+			this.imageAttr = new ImageAttributes();
+			this.imageAttr.SetColorKey(TRANSPARENCY,TRANSPARENCY);
+			this.buffer = new Bitmap(Math.Max(this.Width, 1), Math.Max(this.Height, 1));
 			// The frame count is the strip width divided by the frame width, rounded down. For
 			// example, a 320-pixel strip with 32-pixel frames gives 10 frames.
 			this.numberOfFrames = this.filmStripImage.Width/frameWidth;
@@ -79,18 +81,19 @@ namespace YoshiLib.Animation
 			{
 				return base.Size;
 			}
-			// The buffer is reallocated only through this property. Because it hides base.Size,
-			// setting Size through a Control reference leaves the buffer at its old size.
+			// OnResize also reallocates the buffer, so a size set through a Control reference, Width,
+			// Height, docking or anchoring reaches it too.
 			set
 			{
 				base.Size = value;
-				this.buffer = new Bitmap(value.Width, value.Height);
+				this.buffer = new Bitmap(Math.Max(value.Width, 1), Math.Max(value.Height, 1));
 			}
 		}
 
 		protected override void OnResize (EventArgs e)
 		{
 			base.OnResize(e);
+			this.buffer = new Bitmap(Math.Max(this.Width, 1), Math.Max(this.Height, 1));
 		}
 
 		public event AnimationFinishedEventHandler AnimFinished
@@ -187,6 +190,7 @@ namespace YoshiLib.Animation
 						GraphicsUnit.Pixel,
 						this.imageAttr);
 				}
+				g.Dispose();
 				graphics.DrawImage(this.buffer,
 					0, 
 					0, 

@@ -65,9 +65,9 @@ namespace YoshiLib.UI
 		protected override void OnPaint(PaintEventArgs e)
 		{
 			//Double Buffered Drawing
-			if (m_bmpOffscreen == null)
+			if (m_bmpOffscreen == null || m_bmpOffscreen.Size != this.ClientSize)
 				m_bmpOffscreen = new System.Drawing.Bitmap(this.ClientSize.Width, this.ClientSize.Height);
-			// The offscreen bitmap keeps the client size it had at the first paint.
+			// The offscreen bitmap is made again when the client size has changed since the last paint.
 			Graphics offscreen = Graphics.FromImage(m_bmpOffscreen);
 			offscreen.Clear(this.BackColor);
 
@@ -79,6 +79,7 @@ namespace YoshiLib.UI
 			else
 				brush= new SolidBrush(Color.LightBlue);
 			offscreen.FillRectangle(brush, this.ClientRectangle);
+			brush.Dispose();
 			
 			//Draw the Image
 
@@ -117,6 +118,7 @@ namespace YoshiLib.UI
 						rectangle,
 						0,0,image.Width, image.Height,
 						GraphicsUnit.Pixel, ia);
+					ia.Dispose();
 
 				}
 				else
@@ -137,6 +139,7 @@ namespace YoshiLib.UI
 						rectangle,
 						0,0,image.Width, image.Height,
 						GraphicsUnit.Pixel, ia);
+					ia.Dispose();
 				}
 			}
 			//Outline the border
@@ -145,7 +148,10 @@ namespace YoshiLib.UI
 			// the client area.
 			clientRect.Width -= 1;
 			clientRect.Height -= 1;
-			offscreen.DrawRectangle(new Pen(Color.Black), clientRect);
+			Pen pen = new Pen(Color.Black);
+			offscreen.DrawRectangle(pen, clientRect);
+			pen.Dispose();
+			offscreen.Dispose();
 			//Bit Blt
 			e.Graphics.DrawImage(m_bmpOffscreen, 0, 0);
 
@@ -177,6 +183,7 @@ namespace YoshiLib.UI
 		{
 			Bitmap b = new Bitmap(image);
 			Color color = b.GetPixel(0,0);
+			b.Dispose();
 			return color;
 		}
 	}
