@@ -75,7 +75,9 @@ namespace YoshiLib.UI
 				c = Color.Blue;
 			double width = this.Width*batt;
 			
-			e.Graphics.FillRectangle(new SolidBrush(c), 0,0, (int)width, this.Height);
+			SolidBrush brush = new SolidBrush(c);
+			e.Graphics.FillRectangle(brush, 0,0, (int)width, this.Height);
+			brush.Dispose();
 			
 		}
 
