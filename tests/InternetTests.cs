@@ -1,10 +1,15 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
 using YoshiLib;
+using YoshiLib.YoshiGameControls;
 
 namespace Tests
 {
@@ -25,6 +30,28 @@ namespace Tests
 			string zip = Path.Combine(YoshiLogger.LOG_DIR, name);
 			File.WriteAllBytes(zip, new byte[] { 1, 2, 3 });
 			return zip;
+		}
+
+		/// <summary>
+		/// A loopback server, reached without the proxy, that reads each request's head, writes
+		/// answer and closes the connection.
+		/// </summary>
+		static string Cut(string answer)
+		{
+			TcpListener cut = new TcpListener(IPAddress.Loopback, 0);
+			cut.Start();
+			new Thread(() =>
+			{
+				while (true)
+					using (TcpClient c = cut.AcceptTcpClient())
+					{
+						StreamReader r = new StreamReader(c.GetStream());
+						while (!string.IsNullOrEmpty(r.ReadLine())) { }
+						byte[] b = Encoding.ASCII.GetBytes(answer);
+						c.GetStream().Write(b, 0, b.Length);
+					}
+			}) { IsBackground = true }.Start();
+			return "http://127.0.0.1:" + ((IPEndPoint)cut.LocalEndpoint).Port + "/";
 		}
 
 		static AppUpdater Updater
@@ -133,6 +160,69 @@ namespace Tests
 			php.SendScore("n", "0a1b2c3d4e5f", "1.2.3.4.5");
 			Assert.True(Game.WaitFor(() => result != null));
 			Assert.Equal("error", result.val);
+		}
+
+		/// <summary>
+		/// A score answer cut off while it is read is an error, whether anyone listens or not.
+		/// </summary>
+		[Fact]
+		public void ScoreAnswerCutOffIsError()
+		{
+			string server = Cut("HTTP/1.1 200 X\r\nTransfer-Encoding: chunked\r\n\r\n10\r\nok,");
+			SendScoreResult result = null;
+			PublicPhp heard = new PublicPhp(server);
+			heard.OnSendScore += r => result = r;
+			foreach (PublicPhp php in new[] { heard, new PublicPhp(server) })
+			{
+				WebRequest req = WebRequest.Create(server + "ingameupdate.php");
+				php.SendScoreComplete(req.BeginGetResponse(null, req));
+			}
+			Assert.Equal("error", result.val);
+		}
+
+		/// <summary>
+		/// Php, which nothing in the game calls: names with URL-special characters arrive whole.
+		/// </summary>
+		[Fact]
+		public void PlayerNameAndTeamArriveWhole()
+		{
+			string url = null;
+			Game.Web.Handler = (m, u, b) =>
+			{
+				if (!u.Contains("/SetPlayerInfo.php?"))
+					return Tuple.Create(503, "");
+				url = u;
+				return Tuple.Create(200, "2");
+			};
+			Game.SetField(typeof(Php), "SERVER", "http://fruitfeed.example/");
+			Assert.True(Php.UpdatePlayerInfo("hw", "Tom & Jerry", "Red=1", 5, Game.Field<FruitBasketControl>(Game.Form, "basketCtl")));
+			Assert.Equal("Tom & Jerry", Uri.UnescapeDataString(Arg(url, "name")));
+			Assert.Equal("Red=1", Uri.UnescapeDataString(Arg(url, "team")));
+		}
+
+		/// <summary>
+		/// UploadFileEx, which nothing in the game creates: an upload that works and one whose
+		/// connection drops while the body is written are each reported, and the file is let go.
+		/// </summary>
+		[Fact]
+		public void UploadIsReportedAndLetsGoOfTheFile()
+		{
+			Game.Init();
+			string file = Path.Combine(Game.Dir, "upload.zip");
+			File.WriteAllBytes(file, new byte[1 << 20]);
+			Game.Web.Handler = (m, u, b) => Tuple.Create(u.Contains("/doupload.php") ? 200 : 503, "");
+			foreach (string server in new[] { "http://uploads.example/", Cut("") })
+			{
+				bool? worked = null;
+				Action<bool> done = w => worked = w;
+				object up = Activator.CreateInstance(typeof(PublicPhp).Assembly.GetType("YoshiLib.UploadFileEx"), server);
+				EventInfo ev = up.GetType().GetEvent("OnUploadFile");
+				ev.AddEventHandler(up, Delegate.CreateDelegate(ev.EventHandlerType, done.Target, done.Method));
+				Game.Call(up, "Upload", file, null, null);
+				Assert.True(Game.WaitFor(() => worked != null));
+				Assert.Equal(server.Contains("uploads"), worked.Value);
+				File.OpenWrite(file).Close();
+			}
 		}
 
 		[Fact]

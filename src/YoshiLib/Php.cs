@@ -52,19 +52,25 @@ namespace YoshiLib
                 return;
             }
             StreamReader file = new StreamReader(path + @"\config.txt");
-            SERVER = file.ReadLine();
-            string line = null;
-            while ((line = file.ReadLine()) != null)
+            try
             {
-                if (line.Length > 0)
+                SERVER = file.ReadLine();
+                string line = null;
+                while ((line = file.ReadLine()) != null)
                 {
-                    string[] split = line.Split('\t');
-                    if (split.Length == 3) {
-                        proxies[split[0]] = new WebProxy(split[1], int.Parse(split[2]));
+                    if (line.Length > 0)
+                    {
+                        string[] split = line.Split('\t');
+                        if (split.Length == 3) {
+                            proxies[split[0]] = new WebProxy(split[1], int.Parse(split[2]));
+                        }
                     }
                 }
             }
-            file.Close();
+            finally
+            {
+                file.Close();
+            }
         }
 
         /// <summary>
@@ -81,6 +87,7 @@ namespace YoshiLib
         /// <param name="request">The request</param>
         /// <returns>The request response</returns>
         private static string doRequest(string request) {
+            WebResponse resp = null;
             try
             {
                 WebRequest req = WebRequest.Create(request);
@@ -92,7 +99,7 @@ namespace YoshiLib
                     req.Proxy = proxy;
                 }
 
-                WebResponse resp = req.GetResponse();
+                resp = req.GetResponse();
                 StreamReader rdr = new StreamReader(resp.GetResponseStream());
                 DebugWriter.WriteLine("got response");
                 string ret = rdr.ReadToEnd();
@@ -103,6 +110,10 @@ namespace YoshiLib
             catch (Exception e) {
                 // problem, so return null
                 DebugWriter.WriteLine(e);
+                if (resp != null)
+                {
+                    resp.Close();
+                }
                 return null;
             }
         }
@@ -229,7 +240,7 @@ namespace YoshiLib
         /// <param name="ssid">Ssid</param>
         /// <returns>If we succeeded</returns>
         public static bool AddAccessPoint(string mac, string ssid) {
-            string resp = doRequest(SERVER + "AddAccessPoint.php?mac=" + mac + "&ssid=" + ssid);
+            string resp = doRequest(SERVER + "AddAccessPoint.php?mac=" + mac + "&ssid=" + Uri.EscapeDataString(ssid));
             if (resp == null)
             {
                 return false;
@@ -312,7 +323,7 @@ namespace YoshiLib
         /// <returns>If we succeeded or not</returns>
         public static bool AddYoshi(string mac, string ssid)
         {
-            string resp = doRequest(SERVER + "AddYoshi.php?mac=" + mac + "&ssid=" + ssid);
+            string resp = doRequest(SERVER + "AddYoshi.php?mac=" + mac + "&ssid=" + Uri.EscapeDataString(ssid));
             if (resp == null)
             {
                 return false;
@@ -369,7 +380,7 @@ namespace YoshiLib
         /// <param name="ssid">SSID</param>
         /// <returns>If we succeeded</returns>
         public static bool AddPlantation(string mac, string ssid) {
-            string resp = doRequest(SERVER + "AddPlantation.php?mac=" + mac + "&ssid=" + ssid);
+            string resp = doRequest(SERVER + "AddPlantation.php?mac=" + mac + "&ssid=" + Uri.EscapeDataString(ssid));
             if (resp == null) {
                 return false;
             }
@@ -525,8 +536,8 @@ namespace YoshiLib
             long score, FruitBasketControl basketCtl)
         {
             string resp = doRequest(SERVER + "SetPlayerInfo.php?hwid=" + hwid +
-                "&name=" + name +
-                "&team=" + team +
+                "&name=" + Uri.EscapeDataString(name) +
+                "&team=" + Uri.EscapeDataString(team) +
                 "&score=" + score.ToString() +
                 "&basket=" + basketCtl.ToString());
             if (resp == null)

@@ -55,20 +55,26 @@ namespace YoshiLib
                 return;
             }
             StreamReader file = new StreamReader(path + @"\config.txt");
-            SERVER = file.ReadLine();
-            string line = null;
-            while ((line = file.ReadLine()) != null)
+            try
             {
-                if (line.Length > 0)
+                SERVER = file.ReadLine();
+                string line = null;
+                while ((line = file.ReadLine()) != null)
                 {
-                    string[] split = line.Split('\t');
-                    if (split.Length == 3)
+                    if (line.Length > 0)
                     {
-                        proxies[split[0]] = new WebProxy(split[1], int.Parse(split[2]));
+                        string[] split = line.Split('\t');
+                        if (split.Length == 3)
+                        {
+                            proxies[split[0]] = new WebProxy(split[1], int.Parse(split[2]));
+                        }
                     }
                 }
             }
-            file.Close();
+            finally
+            {
+                file.Close();
+            }
         }
 
         /// <summary>

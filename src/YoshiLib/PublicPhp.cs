@@ -32,7 +32,7 @@ namespace YoshiLib {
         /// <summary>
         /// Called when a game result is sent off back
         /// </summary>
-        public event SendScoreEventHandler OnSendScore;
+        public event SendScoreEventHandler OnSendScore = delegate { };
         #endregion
 
         #region Member variables
@@ -63,11 +63,12 @@ namespace YoshiLib {
         /// <returns>The request response</returns>
         private string doRequest(string request)
         {
+            WebResponse resp = null;
             try
             {
                 req = WebRequest.Create(request);
                 req.Timeout = 10000;
-                WebResponse resp = req.GetResponse();
+                resp = req.GetResponse();
                 StreamReader rdr = new StreamReader(resp.GetResponseStream());
                 DebugWriter.WriteLine("got response");
                 string ret = rdr.ReadToEnd();
@@ -79,6 +80,10 @@ namespace YoshiLib {
             {
                 // problem, so return null
                 DebugWriter.WriteLine(e);
+                if (resp != null)
+                {
+                    resp.Close();
+                }
                 return null;
             }
         }
@@ -104,7 +109,7 @@ namespace YoshiLib {
         /// <param name="code"></param>
         public void SendScore(string name,string mac,string code)
         {
-            req = WebRequest.Create(SERVER + "ingameupdate.php?name=" +name+ "&mac="+mac+"&code="+code);
+            req = WebRequest.Create(SERVER + "ingameupdate.php?name=" +Uri.EscapeDataString(name)+ "&mac="+mac+"&code="+code);
             req.Timeout = 10000;
             req.BeginGetResponse(new AsyncCallback(SendScoreComplete),req);
         }
@@ -121,20 +126,25 @@ namespace YoshiLib {
             SendScoreResult resu = new SendScoreResult();
             resu.val = "error";
 
+            string ret;
             try
             {
                 _res = _req.EndGetResponse(ar);
+                StreamReader rdr = new StreamReader(_res.GetResponseStream());
+                DebugWriter.WriteLine("got response");
+                ret = rdr.ReadToEnd();
+                rdr.Close();
+                _res.Close();
             }
             catch (Exception)
             {
+                if (_res != null)
+                {
+                    _res.Close();
+                }
                 OnSendScore(resu);
                 return;
             }
-            StreamReader rdr = new StreamReader(_res.GetResponseStream());
-            DebugWriter.WriteLine("got response");
-            string ret = rdr.ReadToEnd();
-            rdr.Close();
-            _res.Close();
             string[] split = ret.Split(',');
 
             if (split.Length != 2)

@@ -97,48 +97,55 @@ namespace YoshiLib {
 			Stream requestStream = null;
 			try {
 				requestStream = webrequest.EndGetRequestStream(ar);
+
+				// Write out our post header
+				requestStream.Write(upi.postHeaderBytes, 0, 
+					upi.postHeaderBytes.Length);
+
+				// Write out the file contents
+				byte[] buffer=new Byte[checked((uint)Math.
+					Min(4096, (int)upi.fileStream.Length))];
+				// The buffer is at most 4096 bytes. An empty file gives a zero-length buffer, Read
+				// returns 0 and no file bytes are copied.
+				int bytesRead = 0;
+				while ((bytesRead = upi.fileStream.Read(buffer,
+					0, buffer.Length)) != 0) {
+					requestStream.Write (buffer, 0, bytesRead);
+				}
+
+				// Write out the trailing boundary
+				requestStream.Write(upi.boundaryBytes, 0, upi.boundaryBytes.Length);
+				requestStream.Close();
 			} catch (Exception) {
+				// Aborting lets go of a request stream left half written.
+				webrequest.Abort();
 				OnUploadFile(false);
 				return;
+			} finally {
+				upi.fileStream.Close();
 			}
-
-			// Write out our post header
-			requestStream.Write(upi.postHeaderBytes, 0, 
-				upi.postHeaderBytes.Length);
-
-			// Write out the file contents
-			byte[] buffer=new Byte[checked((uint)Math.
-				Min(4096, (int)upi.fileStream.Length))];
-			// The buffer is at most 4096 bytes. An empty file gives a zero-length buffer, Read
-			// returns 0 and no file bytes are copied.
-			int bytesRead = 0;
-			while ((bytesRead = upi.fileStream.Read(buffer,
-				0, buffer.Length)) != 0) {
-				requestStream.Write (buffer, 0, bytesRead);
-			}
-
-			// Write out the trailing boundary
-			requestStream.Write(upi.boundaryBytes, 0, upi.boundaryBytes.Length);
-			requestStream.Close();
 
 			webrequest.BeginGetResponse(new AsyncCallback(EndUploadFileEx2),webrequest);
 		}
 
 		private void EndUploadFileEx2(IAsyncResult ar) {
 			WebRequest webrequest = (WebRequest)ar.AsyncState;
-			WebResponse responsew;
+			WebResponse responsew = null;
 
 			try {
 				responsew = webrequest.EndGetResponse(ar);
+
+				StreamReader s = new StreamReader(responsew.GetResponseStream());
+				// The response body is read to the end before success is reported.
+				s.ReadToEnd();
 			} catch (Exception) {
 				OnUploadFile(false);
 				return;
+			} finally {
+				if (responsew != null) {
+					responsew.Close();
+				}
 			}
-
-
-			StreamReader s = new StreamReader(responsew.GetResponseStream());
-			// The response body is read to the end before success is reported.
-			s.ReadToEnd();
 			OnUploadFile(true);
 		}
 
