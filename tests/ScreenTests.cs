@@ -1,4 +1,5 @@
 using System;
+using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using SelfDiscoveringSpaces;
@@ -232,6 +233,31 @@ namespace Tests
 			Click("plantationCtl", "Close");
 		}
 
+		/// <summary>
+		/// A selection hidden by DontDrawSelected (the last frame after feeding) still shows the
+		/// highlight colour, and Clear forgets the selection with the fruits.
+		/// </summary>
+		[Fact]
+		public void TheBasketHighlightsAHiddenSelectionAndClearForgetsIt()
+		{
+			Tuple<int, int> seen = Game.Ui(() =>
+			{
+				FruitBasketControl basket = new FruitBasketControl(200, 40);
+				basket.AddItems(new[] { FruitType.Apple, FruitType.Pear });
+				basket.Select(FruitType.Pear);
+				basket.DontDrawSelected = true;
+				using (Bitmap shot = new Bitmap(200, 40))
+				using (Graphics g = Graphics.FromImage(shot))
+				{
+					Game.Call(basket, "Paint", g);
+					basket.Clear();
+					basket.AddFruit(FruitType.Apple);
+					return Tuple.Create(shot.GetPixel(60, 20).ToArgb(), basket.SelectedFruit.Length);
+				}
+			});
+			Assert.Equal(Tuple.Create(Color.Blue.ToArgb(), 0), seen);
+		}
+
 		[Fact]
 		public void ThePeerPanelListsPlayersInRangeWithTheirBaskets()
 		{
@@ -265,6 +291,36 @@ namespace Tests
 			Assert.True(Game.WaitFor(() => Game.Ui(() => list.Items.Count) == 0));
 			Click("peerListPanel", "Close");
 			Assert.Equal("There are no peers in range", Click("yoshiListPanel", "Peers"));
+		}
+
+		/// <summary>
+		/// The peer scroller draws over all of its new size after a resize, and a drag stops at
+		/// Maximum when Height is no multiple of it.
+		/// </summary>
+		[Fact]
+		public void ThePeerScrollerFollowsAResizeAndADragStopsAtItsMaximum()
+		{
+			Tuple<int, int> seen = Game.Ui(() =>
+			{
+				PeerScroller scroller = new PeerScroller();
+				scroller.Maximum = 2;
+				scroller.Size = new Size(20, 100);
+				using (Bitmap shot = new Bitmap(20, 200))
+				using (Graphics g = Graphics.FromImage(shot))
+				{
+					PaintEventArgs paint = new PaintEventArgs(g, new Rectangle(0, 0, 20, 200));
+					Game.Call(scroller, "OnPaint", paint);
+					scroller.Size = new Size(20, 200);
+					scroller.Value = 1;
+					Game.Call(scroller, "OnPaint", paint);
+					scroller.Maximum = 100;
+					scroller.Size = new Size(20, 199);
+					Game.Call(scroller, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 10, 150, 0));
+					Game.Call(scroller, "OnMouseMove", new MouseEventArgs(MouseButtons.Left, 1, 10, 190, 0));
+					return Tuple.Create(shot.GetPixel(10, 150).ToArgb(), scroller.Value);
+				}
+			});
+			Assert.Equal(Tuple.Create(Color.Red.ToArgb(), 100), seen);
 		}
 	}
 }

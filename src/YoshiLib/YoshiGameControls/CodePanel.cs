@@ -52,12 +52,20 @@ namespace YoshiLib.YoshiGameControls
 
 		protected override void OnPaint(PaintEventArgs e)
 		{
-			// The buffer is sized at the first paint and is not reallocated afterwards.
-			if(buffer == null)
+			// The buffer is sized at the first paint and made again after the panel is resized.
+			if(buffer == null || buffer.Size != this.Size)
+			{
+				if(buffer != null)
+					buffer.Dispose();
 				this.buffer = new Bitmap(this.Width, this.Height);
-			Graphics g = Graphics.FromImage(this.buffer);
-			g.Clear(Color.Chocolate);
-			g.DrawString(this.code, new Font("Arial", 12, FontStyle.Regular), new SolidBrush(Color.White), 10f, 10f);
+			}
+			using(Graphics g = Graphics.FromImage(this.buffer))
+			using(Font font = new Font("Arial", 12, FontStyle.Regular))
+			using(SolidBrush brush = new SolidBrush(Color.White))
+			{
+				g.Clear(Color.Chocolate);
+				g.DrawString(this.code, font, brush, 10f, 10f);
+			}
 			e.Graphics.DrawImage(buffer, 0, 0);
 			base.OnPaint (e);
 		}

@@ -331,6 +331,8 @@ namespace YoshiLib.YoshiGameControls
 		public void Clear()
 		{
 			fooditems.Clear();
+			// The selected indices pointed into the old fruits, so they go with them.
+			selectedIndexs.Clear();
 			Invalidate();
 			if (BasketChanged != null)
 				BasketChanged();
@@ -341,9 +343,11 @@ namespace YoshiLib.YoshiGameControls
 		#region Drawing Methods
 		private Color BackgroundImageColor(Image image)
 		{
-			Bitmap myBitmap = new Bitmap(image);
-			// The top-left pixel is taken as the image's background colour for the colour key.
-			return myBitmap.GetPixel(0,0);				
+			using (Bitmap myBitmap = new Bitmap(image))
+			{
+				// The top-left pixel is taken as the image's background colour for the colour key.
+				return myBitmap.GetPixel(0,0);
+			}
 		}
 		/// <summary>
 		/// Paints the control.  Contains all the painting logic
@@ -401,41 +405,46 @@ namespace YoshiLib.YoshiGameControls
                                     // left, at three quarters size: a 40 by 40 slot places it at
                                     // 10,10 sized 30 by 30.
                                     img = Images.GetImage(fruit);
-                                    imageAttr.SetColorKey(this.BackgroundImageColor(img), this.BackgroundImageColor(img));
                                     if (img == null)
-                                        itemBufferGraphics.DrawString((string)fooditems[i], new Font("Arial", 8, FontStyle.Regular), fontBrush, 0, 0);
+                                        itemBufferGraphics.DrawString(((FruitType)fooditems[i]).ToString(), font, fontBrush, 0, 0);
                                     else
+                                    {
+                                        imageAttr.SetColorKey(this.BackgroundImageColor(img), this.BackgroundImageColor(img));
                                         itemBufferGraphics.DrawImage(img, new Rectangle(itemBuffer.Width / 4, itemBuffer.Height / 4, itemBuffer.Width * 3 / 4, itemBuffer.Height * 3 / 4), 0, 0, img.Width, img.Height, GraphicsUnit.Pixel, imageAttr);
+                                    }
                                 }
                                 else
                                 {
                                     FruitType fruit = (FruitType)fooditems[i];
                                     img = Images.GetImage(fruit);
                                     if (img == null)
-                                        itemBufferGraphics.DrawString(((FruitType)(fooditems[i])).ToString(), new Font("Arial", 8, FontStyle.Regular), fontBrush, 0, 0);
+                                        itemBufferGraphics.DrawString(((FruitType)(fooditems[i])).ToString(), font, fontBrush, 0, 0);
                                     else
                                     {
                                         imageAttr.SetColorKey(this.BackgroundImageColor(img), this.BackgroundImageColor(img));
                                         itemBufferGraphics.DrawImage(img, itemBounds, 0, 0, img.Width, img.Height, GraphicsUnit.Pixel, imageAttr);
                                     }
                                 }
-
-                                //Now place this on the bigger buffer.
-                                bufferGraphics.DrawImage(itemBuffer,
-                                    new Rectangle(Width / MAX_NUM * i, 0, Width / MAX_NUM, Height),
-                                    itemBounds, GraphicsUnit.Pixel);
                             }
+
+                            //Now place this on the bigger buffer.
+                            bufferGraphics.DrawImage(itemBuffer,
+                                new Rectangle(Width / MAX_NUM * i, 0, Width / MAX_NUM, Height),
+                                itemBounds, GraphicsUnit.Pixel);
+                            itemBufferGraphics.Dispose();
                         }
                         Rectangle	r = base.ClientRectangle;
                         // Taking one pixel off each dimension keeps the right and bottom border
                         // lines inside the control.
                         r.Width--;
                         r.Height--;						
-                        bufferGraphics.DrawRectangle(new Pen(Color.Black), r);
+                        using (Pen borderPen = new Pen(Color.Black))
+                            bufferGraphics.DrawRectangle(borderPen, r);
                     }
 					// OK, now just draw to the other one
 					graphics.DrawImage(buffer, 0, 0, new Rectangle(0, 0,
 						buffer.Width, buffer.Height), GraphicsUnit.Pixel);
+					bufferGraphics.Dispose();
 				}
 			}
 		}

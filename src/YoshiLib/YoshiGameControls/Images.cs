@@ -72,19 +72,21 @@ namespace YoshiLib.YoshiGameControls
 					continue;
 				// Images are embedded resources named FeedingYoshi.YoshiImages.<id>.png, and the
 				// id must match the resource name exactly.
-				Bitmap img = new Bitmap(Assembly.GetExecutingAssembly().GetManifestResourceStream("FeedingYoshi.YoshiImages."+ myCode.ToString()+".png"));
-				images[myCode.ToString()]		= img;
-				if (img==null) 
+				Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("FeedingYoshi.YoshiImages."+ myCode.ToString()+".png");
+				if (stream==null) 
 					throw new Exception("You are missing "+myCode.ToString()+".png or "+myCode.ToString()+"sel.png");
+				Bitmap img = new Bitmap(stream);
+				images[myCode.ToString()]		= img;
 			}
 
 			//now add any other images
 			foreach (string str in loads)
 			{
-				Bitmap img = new Bitmap(Assembly.GetExecutingAssembly().GetManifestResourceStream("FeedingYoshi.YoshiImages."+ str +".png"));
-				images[str]				= img;
-				if (img==null) 
+				Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("FeedingYoshi.YoshiImages."+ str +".png");
+				if (stream==null) 
 					throw new Exception("You are missing "+str+".png");
+				Bitmap img = new Bitmap(stream);
+				images[str]				= img;
 			}
 		}
 

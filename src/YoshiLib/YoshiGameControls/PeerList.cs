@@ -185,7 +185,8 @@ namespace YoshiLib.YoshiGameControls
 			if (this.SelectedIndex == e.Index)
 			{
 				//the host so draw all in cyan
-				e.Graphics.FillRectangle(new SolidBrush(Color.LightCyan), new Rectangle(e.Bounds.X, e.Bounds.Y, Width, ItemHeight));
+				using (SolidBrush cyan = new SolidBrush(Color.LightCyan))
+					e.Graphics.FillRectangle(cyan, new Rectangle(e.Bounds.X, e.Bounds.Y, Width, ItemHeight));
 
 				for (int i=0;i<5; i++)
 				{
@@ -194,18 +195,22 @@ namespace YoshiLib.YoshiGameControls
 						// The name fills the left third and five slots fill the rest. A 240-wide
 						// row starts the basket at 80 with 32-pixel slots, so slot 2 sits at
 						// x=144.
-						e.Graphics.FillRectangle(new SolidBrush(Color.LightBlue), new Rectangle(e.Bounds.X + e.Bounds.Width/3 + i*(e.Bounds.Width*2/3/5), e.Bounds.Y+1, e.Bounds.Width*2/3/5-1, e.Bounds.Height-2));
-						e.Graphics.DrawRectangle(new Pen(Color.Blue), new Rectangle(e.Bounds.X + e.Bounds.Width/3 + i*(e.Bounds.Width*2/3/5), e.Bounds.Y, e.Bounds.Width*2/3/5-1, e.Bounds.Height-1));
+						using (SolidBrush lightBlue = new SolidBrush(Color.LightBlue))
+							e.Graphics.FillRectangle(lightBlue, new Rectangle(e.Bounds.X + e.Bounds.Width/3 + i*(e.Bounds.Width*2/3/5), e.Bounds.Y+1, e.Bounds.Width*2/3/5-1, e.Bounds.Height-2));
+						using (Pen blue = new Pen(Color.Blue))
+							e.Graphics.DrawRectangle(blue, new Rectangle(e.Bounds.X + e.Bounds.Width/3 + i*(e.Bounds.Width*2/3/5), e.Bounds.Y, e.Bounds.Width*2/3/5-1, e.Bounds.Height-1));
 					}
 					else
 					{
-						e.Graphics.FillRectangle(new SolidBrush(Color.LightCyan), new Rectangle(e.Bounds.X + e.Bounds.Width/3 + i*(e.Bounds.Width*2/3/5),e.Bounds.Y+1   , e.Bounds.Width*2/3/5-1, e.Bounds.Height-2));
+						using (SolidBrush cyan = new SolidBrush(Color.LightCyan))
+							e.Graphics.FillRectangle(cyan, new Rectangle(e.Bounds.X + e.Bounds.Width/3 + i*(e.Bounds.Width*2/3/5),e.Bounds.Y+1   , e.Bounds.Width*2/3/5-1, e.Bounds.Height-2));
 					}
 				}
 			}
 			else
 			{
-				e.Graphics.FillRectangle(new SolidBrush(Color.Yellow),e.Bounds.X,e.Bounds.Y,e.Bounds.Width,e.Bounds.Height);
+				using (SolidBrush yellow = new SolidBrush(Color.Yellow))
+					e.Graphics.FillRectangle(yellow,e.Bounds.X,e.Bounds.Y,e.Bounds.Width,e.Bounds.Height);
 			}
 
 			// Shows the "user" entry when set, otherwise the first 10 characters of the ID.
@@ -225,6 +230,7 @@ namespace YoshiLib.YoshiGameControls
 					e.Graphics.DrawImage(	img, 
 						new Rectangle(e.Bounds.X + e.Bounds.Width/3 + i*(e.Bounds.Width*2/3/5), e.Bounds.Y+5, e.Bounds.Width*2/3/5, e.Bounds.Width*2/3/5), 
 						0, 0, img.Width,img.Height,GraphicsUnit.Pixel,imageAttr);
+					imageAttr.Dispose();
 
 					//Draw OVER same place
 
@@ -247,8 +253,8 @@ namespace YoshiLib.YoshiGameControls
 		}
 		private Color BackgroundImageColor(Image image)
 		{
-			Bitmap myBitmap = new Bitmap(image);
-			return myBitmap.GetPixel(0,0);				
+			using (Bitmap myBitmap = new Bitmap(image))
+				return myBitmap.GetPixel(0,0);
 		}
 		#endregion
 

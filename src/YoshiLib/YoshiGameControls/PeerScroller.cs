@@ -63,13 +63,19 @@ namespace YoshiLib.YoshiGameControls
         }
 
         protected override void OnPaint(PaintEventArgs e) {
-            if (buffer == null) {
+            // The buffer is made again when the control has been resized since it was made.
+            if (buffer == null || buffer.Size != this.Size) {
+                if (buffer != null)
+                    buffer.Dispose();
                 buffer = new Bitmap(this.Width, this.Height);
             }
-            Graphics graphics = Graphics.FromImage(buffer);
-            graphics.Clear(BackColor);
-            graphics.FillRectangle(new SolidBrush(Color.Red), scroller);
-            graphics.DrawRectangle(new Pen(Color.Black), scroller);
+            using (Graphics graphics = Graphics.FromImage(buffer))
+            using (SolidBrush brush = new SolidBrush(Color.Red))
+            using (Pen pen = new Pen(Color.Black)) {
+                graphics.Clear(BackColor);
+                graphics.FillRectangle(brush, scroller);
+                graphics.DrawRectangle(pen, scroller);
+            }
             e.Graphics.DrawImage(buffer, 0, 0);
         }
 
@@ -101,10 +107,11 @@ namespace YoshiLib.YoshiGameControls
             {
                 // Integer division: with Height 200 and Maximum 10, step is 20, so a pointer at Y
                 // 145 gives Value 7 and Y 200 gives 10. If Maximum exceeds Height, step is 0 and
-                // dragging changes nothing.
+                // dragging changes nothing. As the step is rounded down, Value stops at Maximum:
+                // Height 199 and Maximum 100 give step 1, and Y 150 gives 100.
                 int step = this.Maximum > 0 ? Height / this.Maximum : 0;
                 if (step > 0)
-                    this.Value = e.Y / step;
+                    this.Value = Math.Min(e.Y / step, this.Maximum);
             }
         }
 

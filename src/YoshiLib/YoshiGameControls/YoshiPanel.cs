@@ -110,8 +110,10 @@ namespace YoshiLib.YoshiGameControls
 
                 // This text is drawn straight onto the control, outside OnPaint. It stays only
                 // until the next repaint, and the Invalidate below queues one.
-                Graphics g = CreateGraphics();
-                g.DrawString("YOSHI FED!!", new Font(FontFamily.GenericSansSerif, 20, FontStyle.Bold), new SolidBrush(Color.Blue), 10, 10);
+                using (Graphics g = CreateGraphics())
+                using (Font font = new Font(FontFamily.GenericSansSerif, 20, FontStyle.Bold))
+                using (SolidBrush brush = new SolidBrush(Color.Blue))
+                    g.DrawString("YOSHI FED!!", font, brush, 10, 10);
             }
 
             //check food bucket clicks
@@ -187,14 +189,14 @@ namespace YoshiLib.YoshiGameControls
         public void YoshiLikedFood(int points)
         {
 
-            Graphics g = CreateGraphics();
-            g.DrawString(points + "YOSHI LIKED THAT!!!", textFont, textBrush, 50, 50);
+            using (Graphics g = CreateGraphics())
+                g.DrawString(points + "YOSHI LIKED THAT!!!", textFont, textBrush, 50, 50);
         }
 
         public void YoshiDislikedFood(int points)
         {
-            Graphics g = CreateGraphics();
-            g.DrawString(points + " SPACKER!!!", textFont, textBrush, 50, 50);
+            using (Graphics g = CreateGraphics())
+                g.DrawString(points + " SPACKER!!!", textFont, textBrush, 50, 50);
         }
 
         /// <summary>

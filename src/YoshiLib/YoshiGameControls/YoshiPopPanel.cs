@@ -75,7 +75,6 @@ namespace YoshiLib.YoshiGameControls
 
             this.canVisit = canVisit;
             this.pinned = ap.Pinned;
-            this.pinned = false;
             this.lastUpdate = ap.LastUpdate;
             // The displayed name is derived from the MAC string and the AP type.
             this.name = YoshiNamer.getName(ap.Mac.ToString(), ap.APType);
@@ -106,7 +105,8 @@ namespace YoshiLib.YoshiGameControls
             // the client area.
             e.Graphics.Clear(Color.Wheat);
             //draw a border
-            e.Graphics.DrawRectangle(new Pen(Color.Black), 0, 0, Width - 1, Height - 1);
+            using (Pen pen = new Pen(Color.Black))
+                e.Graphics.DrawRectangle(pen, 0, 0, Width - 1, Height - 1);
 
             //draw what we want
             drawWants(e.Graphics);

@@ -134,9 +134,11 @@ namespace YoshiLib.YoshiGameControls
         {
             base.OnPaint(e);
 
-            //initialize buffer
-            if (buffer == null)
+            //initialize buffer, and again when the panel has been resized
+            if (buffer == null || buffer.Size != Size)
             {
+                if (buffer != null)
+                    buffer.Dispose();
                 buffer = new Bitmap(Width, Height);
 
                 //calculate spacer value
@@ -207,8 +209,8 @@ namespace YoshiLib.YoshiGameControls
                                     if (ri.APObject.Crops == 0)
                                     {
                                         newG.DrawImage(nonPlantedPlantation,
-                                            new Rectangle(gridX * spacer, gridY * spacer, spacer, spacer), 0, 0, plantation.Width,
-                                            plantation.Height, GraphicsUnit.Pixel, imageAttr);
+                                            new Rectangle(gridX * spacer, gridY * spacer, spacer, spacer), 0, 0, nonPlantedPlantation.Width,
+                                            nonPlantedPlantation.Height, GraphicsUnit.Pixel, imageAttr);
                                     }
                                     else
                                     {
@@ -276,6 +278,8 @@ namespace YoshiLib.YoshiGameControls
 
             // The finished frame is copied to the screen in one draw, to avoid flicker.
             e.Graphics.DrawImage(buffer, 0, 0);
+            pen.Dispose();
+            newG.Dispose();
         }
 
         protected override void OnPaintBackground(PaintEventArgs pevent)
@@ -380,7 +384,8 @@ namespace YoshiLib.YoshiGameControls
 
         private void YoshiRadarPanel_MouseUp(object sender, MouseEventArgs e)
         {
-            if (e.X < 0 || e.X > Width || e.Y < 0 || e.Y > this.Height)
+            // Taps right of the square grid are ignored, as they would wrap into the next row.
+            if (e.X < 0 || e.X >= spacer * GRIDSIZE || e.Y < 0 || e.Y > this.Height)
                 return;
 
             // With spacer 40, a tap at (95, 50) gives column 2, row 1, index 8.
