@@ -136,26 +136,38 @@ namespace Tests
 		}
 
 		[Fact]
-		public void FailedUploadKeepsTheFileAndTriesAgain()
+		public void FailedUploadKeepsTheFileAndTriesAgainAtTheNextConnection()
 		{
 			FeedingYoshi.Form1 form = Game.Form;
 			string zip = NewZip("failed.zip");
 			int tries = 0;
-			bool keptAfterFailure = false;
+			bool polledAfterFailure = false, keptAfterFailure = false, retriedAfterPoll = false;
 			Game.Web.Handler = (m, url, body) =>
 			{
+				if (url.EndsWith("/connect.txt"))
+				{
+					polledAfterFailure |= tries == 1;
+					return tries == 1 ? Tuple.Create(200, "connected") : Tuple.Create(503, "");
+				}
+				if (url.Contains("/ingameupdate.php?"))
+					return Tuple.Create(200, "ok,1700000000");
 				if (!url.EndsWith("/Service1.asmx") || !body.Contains("failed.zip"))
-					return url.EndsWith("/Service1.asmx") ? Tuple.Create(200, UploadTrue) : Tuple.Create(503, "");
+					return Tuple.Create(200, UploadTrue);
 				if (++tries == 1)
 					return Tuple.Create(500, "down");
 				keptAfterFailure = File.Exists(zip);
+				retriedAfterPoll = polledAfterFailure;
 				return Tuple.Create(200, UploadTrue);
 			};
+			Game.SetField(Updater, "POLL_INTERVAL", 100);
 			Game.Call(form, "RecursiveUpload");
 
 			Assert.True(Game.WaitFor(() => !File.Exists(zip)));
+			Game.Web.Handler = (m, u, b) => Tuple.Create(503, "");
+			Game.SetField(Updater, "POLL_INTERVAL", 30000);
 			Assert.Equal(2, tries);
 			Assert.True(keptAfterFailure);
+			Assert.True(retriedAfterPoll);
 		}
 
 		[Fact]

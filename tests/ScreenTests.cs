@@ -108,7 +108,13 @@ namespace Tests
 			Click("yoshiCtl", "Close");
 			Assert.False(Game.Ui(() => Ctl<Control>("yoshiCtl").Visible));
 
+			// The connecting thread hides the Yoshi screen on the window's thread.
+			bool offThread = false;
+			EventHandler seen = (s, e) => offThread |= Game.Form.InvokeRequired;
+			Ctl<Control>("yoshiCtl").VisibleChanged += seen;
 			APObject open = VisitOpen();
+			Ctl<Control>("yoshiCtl").VisibleChanged -= seen;
+			Assert.False(offThread);
 			Assert.Equal(APType.Plantation, open.APType);
 			Assert.False(Game.Ui(() => Game.Field<Panel>(Ctl<Control>("plantationCtl"), "pickingPanel").Visible));
 			Click("plantationCtl", "Close");

@@ -377,6 +377,7 @@ namespace FeedingYoshi
 				{
 					OpenNETCF.Win32.RegistryKey rk = OpenNETCF.Win32.Registry.LocalMachine.CreateSubKey( "Software\\" + Form1.APP_NAME );				
 					string val = (string)rk.GetValue( "Score", "0" );
+					rk.Close();
 					string decodedScore = YoshiLib.Encryption.GetDecodedString( val, OpenNETCF.Win32.Core.GetDeviceID() );
 					// The decoded text carries a prefix up to its first comma; only the rest is
 					// the number.
@@ -398,6 +399,7 @@ namespace FeedingYoshi
 				string key = OpenNETCF.Win32.Core.GetDeviceID();
 				string encodedScore = YoshiLib.Encryption.GetEncodedString( ((int)value), key);
 				rk.SetValue( "Score", encodedScore + "" );
+				rk.Close();
 				this.scoreLabel.Text = "Score: " + value;
 				// Every write is logged, including a reset to 0 and the reset on a new server
 				// result.
@@ -688,7 +690,7 @@ namespace FeedingYoshi
 				plantationCtl.Visible = true;
 				YoshiLogger.LogCurrentScreen( "planation" );
 
-				yoshiCtl.Visible = false;
+				invoker.Invoke( new MethodCallInvoker(HideControl), yoshiCtl );
 				
 				plantationCtl.SetPlantation(currConnectorObject);
 				
@@ -705,6 +707,14 @@ namespace FeedingYoshi
         {
             ((YoshiLib.YoshiGameControls.YoshiControl)args[0]).Thought();
         }
+
+		/// <summary>
+		/// args[0] must be the Control to hide; connect hides the Yoshi screen through this.
+		/// </summary>
+		private void HideControl(object[] args)
+		{
+			((Control)args[0]).Visible = false;
+		}
 		
 	
 		private void controller_PeerFound(object sender, SelfDiscoveringSpaces.Peer peer)
@@ -1389,8 +1399,8 @@ namespace FeedingYoshi
 		}
 
 		/// <summary>
-		/// Uploads one zip from LOG_DIR at a time and the callback calls back in here. Once no zip
-		/// is left, the updater's poller is restarted.
+		/// Uploads one zip from LOG_DIR at a time and the callback calls back in here after each
+		/// success. Once no zip is left, or an upload fails, the updater's poller is restarted.
 		/// </summary>
 		private void RecursiveUpload()
 		{
@@ -1428,8 +1438,9 @@ namespace FeedingYoshi
 		}
 		
 		/// <summary>
-		/// A file is deleted only when EndUpload returns true. A cancelled request ends the chain
-		/// without restarting the poller; any other error keeps the file and carries on.
+		/// A file is deleted only when EndUpload returns true, and the chain goes on. A cancelled
+		/// request ends the chain without restarting the poller; any other error or a false keeps
+		/// the file and restarts the poller, so the file is tried again at the next connection.
 		/// </summary>
 		private void uploader_OnUploadFile( IAsyncResult ar )
 		{
@@ -1447,16 +1458,21 @@ namespace FeedingYoshi
 					return;
 
 				}
+				DebugWriter.WriteLine( wex );
 			}
 			catch(Exception ex)
 			{
-		
+				DebugWriter.WriteLine( ex );
 			}
 			if(b)
 			{
 				System.IO.File.Delete( file );
+				RecursiveUpload();
 			}
-			RecursiveUpload();
+			else
+			{
+				updater.Poller.Start();
+			}
 		}
 
 		private void menuItem10_Click_1(object sender, EventArgs e)
@@ -1494,6 +1510,7 @@ namespace FeedingYoshi
 				// Any stored value other than 8 reads as off.
 				OpenNETCF.Win32.RegistryKey rk = OpenNETCF.Win32.Registry.CurrentUser.CreateSubKey( "ControlPanel\\Notifications\\{8ddf46e7-56ed-4750-9e58-afc6ce486d03}" );
 				int val = (int)rk.GetValue( "Options", 0 );
+				rk.Close();
 
 				return val == 8;
 			}

@@ -40,6 +40,7 @@ namespace FeedingYoshi
 			
 			OpenNETCF.Win32.RegistryKey rk = OpenNETCF.Win32.Registry.LocalMachine.CreateSubKey( "\\Software\\" + Form1.APP_NAME );
 			string username = (string)rk.GetValue("name", "");
+			rk.Close();
 			usernameTextBox.Text = username;
 			}
 			catch
@@ -182,6 +183,7 @@ namespace FeedingYoshi
 			reg.SetValue( "teamname", "Team Snorlax"  );
 
 
+			reg.Close();
 			outputLabel.Text = "Values Set";
 
 			
@@ -201,6 +203,7 @@ namespace FeedingYoshi
 			
 			reg.SetValue( "teamname", "" );
 
+			reg.Close();
 			outputLabel.Text = "Values Cleared";
 
 		}
