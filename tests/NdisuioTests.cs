@@ -1,5 +1,6 @@
 using System.Collections;
 using System.IO;
+using System.Threading;
 using Ndisuio;
 using Xunit;
 
@@ -57,6 +58,55 @@ namespace Tests
 			Assert.NotNull(Game.Form);
 			IOException e = Assert.Throws<IOException>(() => NdisuioManager.SSID = new string('x', 33));
 			Assert.Equal("WiFiMan: The parameter is incorrect.", e.Message);
+		}
+
+		[Fact]
+		public void ConnectionStatusLeavesOtherRequestsAlone()
+		{
+			Assert.NotNull(Game.Form);
+			bool done = false;
+			// The stand-in has no connection status, so each read fails; it must not spoil the others.
+			Thread t = new Thread(() => { while (!done) try { bool c = NdisuioManager.CONNECTED; } catch (IOException) { } });
+			t.Start();
+			try
+			{
+				for (int i = 0; i < 20000; i++)
+					Assert.Equal("0a1b2c3d4e5f", NdisuioManager.PhysicalAddress().ToString());
+			}
+			finally
+			{
+				done = true;
+				t.Join();
+			}
+		}
+
+		[Fact]
+		public void ScannerGetsOverALostDriverAndStopsAtDispose()
+		{
+			Assert.NotNull(Game.Form);
+			string device = NdisuioManager.CurrentDevice;
+			int scans = 0;
+			NdisuioManager.Close();
+			Scanner s = new Scanner();
+			s.ScanComplete += aps => scans++;
+			s.Interval = 100;
+			s.Enabled = true;
+			Assert.True(Game.WaitFor(() => scans > 0));
+
+			// With the driver gone both the list and the reopen fail; scanning goes on once it is back.
+			NdisuioManager.Close();
+			Thread.Sleep(300);
+			NdisuioManager.Init();
+			NdisuioManager.CurrentDevice = device;
+			int before = scans;
+			Assert.True(Game.WaitFor(() => scans > before));
+
+			s.Dispose();
+			int after = scans;
+			NdisuioManager.Init();
+			NdisuioManager.CurrentDevice = device;
+			Thread.Sleep(500);
+			Assert.Equal(after, scans);
 		}
 	}
 }

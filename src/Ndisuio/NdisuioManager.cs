@@ -204,31 +204,34 @@ namespace Ndisuio
 			{
 				unsafe
 				{
-					fixed(byte *b = Buffer)
+					lock(WiFiLock)
 					{
-						NDISUIO_QUERY_OID *pQueryOid = (NDISUIO_QUERY_OID*)b;
-
-                        pQueryOid->Oid = OID.OID_GEN_MEDIA_CONNECT_STATUS;
-
-						char[] dev = CurrentDevice.ToCharArray();
-						fixed(char *devPtr = dev)
+						fixed(byte *b = Buffer)
 						{
-							pQueryOid->ptcDeviceName = devPtr;
+							NDISUIO_QUERY_OID *pQueryOid = (NDISUIO_QUERY_OID*)b;
 
-							int bytes;
-							if(DeviceIoControl(DriverHandle, 
-								IOCTL.IOCTL_NDISUIO_QUERY_OID_VALUE, 
-								new IntPtr(b), 
-								Buffer.Length, 
-								new IntPtr(b), 
-								sizeof(NDISUIO_QUERY_OID) + 1, 
-								out bytes, 
-								IntPtr.Zero))
+							pQueryOid->Oid = OID.OID_GEN_MEDIA_CONNECT_STATUS;
+
+							char[] dev = CurrentDevice.ToCharArray();
+							fixed(char *devPtr = dev)
 							{
-								return pQueryOid->Data == 0;
+								pQueryOid->ptcDeviceName = devPtr;
+
+								int bytes;
+								if(DeviceIoControl(DriverHandle, 
+									IOCTL.IOCTL_NDISUIO_QUERY_OID_VALUE, 
+									new IntPtr(b), 
+									Buffer.Length, 
+									new IntPtr(b), 
+									sizeof(NDISUIO_QUERY_OID) + 1, 
+									out bytes, 
+									IntPtr.Zero))
+								{
+									return pQueryOid->Data == 0;
+								}
+								else
+									throw new IOException("WiFiMan: " + GetLastErrorMessage());
 							}
-							else
-								throw new IOException("WiFiMan: " + GetLastErrorMessage());
 						}
 					}
 				}

@@ -31,8 +31,8 @@ namespace Ndisuio
 		}
 
 		/// <summary>
-		/// True starts a thread only when none is running. False clears the flag, and the loop ends
-		/// after its current sleep step.
+		/// True sets the flag and starts a thread only when none is running, so a running loop goes
+		/// on. False clears the flag, and the loop ends after its current sleep step.
 		/// </summary>
 		public bool Enabled
 		{
@@ -40,6 +40,7 @@ namespace Ndisuio
 			{
 				if(value == true)
 				{
+					active = true;
 					if(runner == null)
 					{
 						runner = new Thread(new ThreadStart(this.timer_Tick));
@@ -53,11 +54,11 @@ namespace Ndisuio
 
 		private void timer_Tick()
 		{
-			active = true;
 			while(active == true)
 			{
 				// Reports the current list without starting a scan. On any failure the first
-				// adapter is selected again, which reopens the driver.
+				// adapter is selected again, which reopens the driver; if that fails too, the
+				// next pass tries again.
 				if(ScanComplete != null)
 				{
 					try
@@ -67,8 +68,15 @@ namespace Ndisuio
 					catch(Exception)
 					{
 						// transient... assume
-						string[] AdaptorNames = NdisuioManager.AdaptorNames;
-						NdisuioManager.CurrentDevice = AdaptorNames[0];
+						try
+						{
+							string[] AdaptorNames = NdisuioManager.AdaptorNames;
+							NdisuioManager.CurrentDevice = AdaptorNames[0];
+						}
+						catch(Exception)
+						{
+							// the next pass tries again
+						}
 					}
 				}
 
@@ -101,10 +109,14 @@ namespace Ndisuio
 		#region Implementation of IDisposable
 
 		/// <summary>
-		/// Cleanup
+		/// Cleanup: stops the scanning thread and waits for it before closing the driver.
 		/// </summary>
 		public void Dispose()
 		{
+			Thread t = runner;
+			Enabled = false;
+			if(t != null)
+				t.Join();
 			NdisuioManager.Close();
 		}
 		#endregion
