@@ -1,8 +1,7 @@
 // Stands in for OpenNETCF.Convert (OpenNETCF Smart Device Framework): only ToBinary, which the
 // Information dialog's key filter calls on each typed character. Here it gives the ASCII bytes
-// the peer broadcast sends, and throws for a character that broadcast cannot carry: anything
-// outside ASCII (BroadcastMessage.ToBytes turns it into '?') and '=' (TextRecord cuts a value
-// there).
+// of the text, and throws for anything outside ASCII and for '=', the separator of a TextRecord
+// entry.
 using System;
 using System.Text;
 
