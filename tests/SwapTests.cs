@@ -240,6 +240,9 @@ namespace Tests
 				Controller.SwapTimedOut -= timedOut;
 				Controller.initSwapString();
 			}
+			Assert.Equal("127.0.0.1", sent.Entries["scanstop"]);
+			// The peer that asked names this device by an address that the device resolves as its own.
+			sent.Entries["scanstop"] = Dns.Resolve(Dns.GetHostName()).AddressList[0].ToString();
 			APScanner scanner = Game.Field<APScanner>(Controller, "scanner");
 			Peer alice = new Peer("ALICEDEVICE01", "YoshiPeer", 11001, sent, IPAddress.Loopback);
 			Game.Call(Controller, "discoverer_PeerDiscovered", null, alice);
