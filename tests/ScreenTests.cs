@@ -109,13 +109,13 @@ namespace Tests
 			Click("yoshiCtl", "Close");
 			Assert.False(Game.Ui(() => Ctl<Control>("yoshiCtl").Visible));
 
-			// The connecting thread hides the Yoshi screen on the window's thread.
+			// The connecting thread changes the screens only on the window's thread.
 			bool offThread = false;
 			EventHandler seen = (s, e) => offThread |= Game.Form.InvokeRequired;
-			Ctl<Control>("yoshiCtl").VisibleChanged += seen;
+			Control[] watched = { Ctl<Control>("yoshiCtl"), Ctl<Control>("plantationCtl"),
+				Game.Field<Label>(Ctl<Control>("plantationCtl"), "nameLabel"), Game.Field<Label>(Ctl<Control>("yoshiCtl"), "stateLabel") };
+			foreach (Control c in watched) { c.VisibleChanged += seen; c.TextChanged += seen; }
 			APObject open = VisitOpen();
-			Ctl<Control>("yoshiCtl").VisibleChanged -= seen;
-			Assert.False(offThread);
 			Assert.Equal(APType.Plantation, open.APType);
 			Assert.False(Game.Ui(() => Game.Field<Panel>(Ctl<Control>("plantationCtl"), "pickingPanel").Visible));
 			Click("plantationCtl", "Close");
@@ -126,6 +126,8 @@ namespace Tests
 			Tap(yoshi);
 			Assert.True(Game.WaitFor(() => Text("yoshiCtl", "stateLabel") == "This Yoshi is asleep. Come back later."));
 			Assert.False(Game.Ui(() => ButtonOf("yoshiCtl", "Feed").Enabled));
+			foreach (Control c in watched) { c.VisibleChanged -= seen; c.TextChanged -= seen; }
+			Assert.False(offThread);
 			yoshi.Privacy = 1;
 			Click("yoshiCtl", "Close");
 		}

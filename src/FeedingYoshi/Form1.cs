@@ -676,23 +676,22 @@ namespace FeedingYoshi
 				{
 
 					soundFX.Play( SoundFX.FXName.NOTIFY );
-					yoshiCtl.SetYoshi = currConnectorObject;
-                    invoker.Invoke( new MethodCallInvoker(RunThoughtAnim), yoshiCtl );
+                    invoker.Invoke( new MethodCallInvoker(RunThoughtAnim), yoshiCtl, currConnectorObject );
 				}
 				else
 				{
-					yoshiCtl.Sleeping();
+					invoker.Invoke( new MethodCallInvoker(SleepYoshi), yoshiCtl );
 				}
 				
 			}
 			else
 			{
-				plantationCtl.Visible = true;
+				invoker.Invoke( new MethodCallInvoker(SetControlVisible), plantationCtl, true );
 				YoshiLogger.LogCurrentScreen( "planation" );
 
-				invoker.Invoke( new MethodCallInvoker(HideControl), yoshiCtl );
+				invoker.Invoke( new MethodCallInvoker(SetControlVisible), yoshiCtl, false );
 				
-				plantationCtl.SetPlantation(currConnectorObject);
+				invoker.Invoke( new MethodCallInvoker(ShowPlantation), plantationCtl, currConnectorObject );
 				
 			}
 			
@@ -701,19 +700,37 @@ namespace FeedingYoshi
 		}
 
         /// <summary>
-        /// args[0] must be the YoshiControl passed to invoker.Invoke.
+        /// args[0] must be the YoshiControl passed to invoker.Invoke and args[1] the Yoshi it shows.
         /// </summary>
         private void RunThoughtAnim(object[] args)
         {
+            ((YoshiLib.YoshiGameControls.YoshiControl)args[0]).SetYoshi = (APObject)args[1];
             ((YoshiLib.YoshiGameControls.YoshiControl)args[0]).Thought();
         }
 
 		/// <summary>
-		/// args[0] must be the Control to hide; connect hides the Yoshi screen through this.
+		/// args[0] must be the YoshiControl; connect shows a Yoshi it could not reach through this.
 		/// </summary>
-		private void HideControl(object[] args)
+		private void SleepYoshi(object[] args)
 		{
-			((Control)args[0]).Visible = false;
+			((YoshiLib.YoshiGameControls.YoshiControl)args[0]).Sleeping();
+		}
+
+		/// <summary>
+		/// args[0] must be the Control and args[1] its new Visible; connect shows and hides the
+		/// screens through this.
+		/// </summary>
+		private void SetControlVisible(object[] args)
+		{
+			((Control)args[0]).Visible = (bool)args[1];
+		}
+
+		/// <summary>
+		/// args[0] must be the PlantationControl and args[1] the plantation it shows.
+		/// </summary>
+		private void ShowPlantation(object[] args)
+		{
+			((YoshiLib.YoshiGameControls.PlantationControl)args[0]).SetPlantation((APObject)args[1]);
 		}
 		
 	

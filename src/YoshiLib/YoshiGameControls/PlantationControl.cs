@@ -77,52 +77,18 @@ namespace YoshiLib.YoshiGameControls
 			pickingPanel.Bounds = new Rectangle(4, 80, this.Width - 8, 60);
 		}
 
-		/// <summary>
-		/// Form1 shows this screen from its connecting thread after visiting an open access point.
-		/// A window made on that thread would never be painted, so the change is made on the
-		/// screen's thread.
-		/// </summary>
-		protected override void SetVisibleCore(bool value)
-		{
-			if (OtherThread)
-			{
-				this.BeginInvoke(new SetVisible(SetVisibleCore), new object[] { value });
-				return;
-			}
-			base.SetVisibleCore (value);
-		}
-
-		private delegate void SetVisible(bool value);
-
-		/// <summary>
-		/// This control's InvokeRequired stays false until its window exists, so the form's is
-		/// asked.
-		/// </summary>
-		private bool OtherThread
-		{
-			get { return this.Parent != null && this.Parent.InvokeRequired; }
-		}
-
 		#region Members Form1 calls
 		/// <summary>
-		/// Shows the plantation, with the picking panel while it has crops. Also called from Form1's
-		/// connecting thread.
+		/// Shows the plantation, with the picking panel while it has crops.
 		/// </summary>
 		public void SetPlantation(APObject ap)
 		{
-			if (OtherThread)
-			{
-				this.BeginInvoke(new PlantationSetter(SetPlantation), new object[] { ap });
-				return;
-			}
 			plantation = ap;
 			nameLabel.Text = YoshiNamer.getName(ap.Mac, APType.Plantation);
 			ShowCrops();
 			pickingLabel.Text = "Tap here to pick " + ap.Fruit;
 			pickingPanel.Visible = ap.Crops > 0;
 		}
-
-		private delegate void PlantationSetter(APObject ap);
 
 		/// <summary>
 		/// Shows the newly seeded plantation grown, with the picking panel back.

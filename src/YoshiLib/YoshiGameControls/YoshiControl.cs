@@ -81,8 +81,7 @@ namespace YoshiLib.YoshiGameControls
 
 		#region Members Form1 calls
 		/// <summary>
-		/// Only stores the Yoshi: Form1 sets it from its connecting thread and then has Thought
-		/// show it on the screen's thread.
+		/// Only stores the Yoshi; Thought shows it.
 		/// </summary>
 		public APObject SetYoshi
 		{
@@ -124,16 +123,10 @@ namespace YoshiLib.YoshiGameControls
 		}
 
 		/// <summary>
-		/// The connection was refused: the Yoshi is shown asleep and cannot be fed. Form1 calls
-		/// this from its connecting thread.
+		/// The connection was refused: the Yoshi is shown asleep and cannot be fed.
 		/// </summary>
 		public void Sleeping()
 		{
-			if (OtherThread)
-			{
-				this.BeginInvoke(new MethodInvoker(Sleeping));
-				return;
-			}
 			nameLabel.Text = "Zzz...";
 			stateLabel.Text = "This Yoshi is asleep. Come back later.";
 			wants.Visible = false;
@@ -148,15 +141,6 @@ namespace YoshiLib.YoshiGameControls
 			stateLabel.Text = YoshiNamer.getName(yoshi.Mac, APType.Yoshi) + " is eating...";
 		}
 		#endregion
-
-		/// <summary>
-		/// This control's InvokeRequired stays false until its window exists, so the form's is
-		/// asked.
-		/// </summary>
-		private bool OtherThread
-		{
-			get { return this.Parent != null && this.Parent.InvokeRequired; }
-		}
 
 		/// <summary>
 		/// Only an awake Yoshi can be fed or give a seed.
