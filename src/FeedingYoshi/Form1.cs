@@ -398,7 +398,7 @@ namespace FeedingYoshi
 				OpenNETCF.Win32.RegistryKey rk = OpenNETCF.Win32.Registry.LocalMachine.CreateSubKey("Software\\" + Form1.APP_NAME);
 				string key = OpenNETCF.Win32.Core.GetDeviceID();
 				string encodedScore = YoshiLib.Encryption.GetEncodedString( ((int)value), key);
-				rk.SetValue( "Score", encodedScore + "" );
+				rk.SetValue( "Score", encodedScore );
 				rk.Close();
 				this.scoreLabel.Text = "Score: " + value;
 				// Every write is logged, including a reset to 0 and the reset on a new server
@@ -909,7 +909,7 @@ namespace FeedingYoshi
 			{
 				try
 				{
-					string fruit= ft[0].ToString().ToString().Replace( "_seed", "");
+					string fruit= ft[0].ToString().Replace( "_seed", "");
 					
 					pi.Fruit = (FruitType)OpenNETCF.EnumEx.Parse( typeof(FruitType), fruit);
 					// Seeding restores DEFAULT_CROP_NUM, 30 crops.
@@ -1393,7 +1393,7 @@ namespace FeedingYoshi
 			Ndisuio.MacAddress mac = Ndisuio.NdisuioManager.PhysicalAddress();
 			
 			OpenNETCF.Win32.RegistryKey rk = OpenNETCF.Win32.Registry.LocalMachine.CreateSubKey("\\Software\\" + Form1.APP_NAME );
-			string playerName = ((System.Object)rk.GetValue("name", "YoshiPlayer")).ToString();
+			string playerName = rk.GetValue("name", "YoshiPlayer").ToString();
 			rk.Close();
 
 			// The score is re-encoded with the MAC address as key for sending, not the device ID

@@ -226,7 +226,7 @@ namespace FeedingYoshi
 			// string without throwing; a throw replaces the key with char 0.
 			try
 			{
-				OpenNETCF.Convert.ToBinary( ((char)e.KeyChar).ToString() );
+				OpenNETCF.Convert.ToBinary( e.KeyChar.ToString() );
 			}
 			catch
 			{

@@ -255,9 +255,7 @@ namespace Ndisuio
 							NDISUIO_SET_OID *pSetOid = (NDISUIO_SET_OID*)b;
 							pSetOid->Oid = OID.OID_802_11_AUTHENTICATION_MODE;
 
-							int val = (int)value;
-
-							pSetOid->Data = (uint)(val);
+							pSetOid->Data = (uint)value;
 
 							char[] dev = CurrentDevice.ToCharArray();
 							fixed(char *devPtr = dev)
@@ -300,7 +298,7 @@ namespace Ndisuio
 							NDISUIO_SET_OID *pSetOid = (NDISUIO_SET_OID*)b;
 							pSetOid->Oid = OID.OID_802_11_INFRASTRUCTURE_MODE;
 
-							pSetOid->Data = (uint)(int)(value);
+							pSetOid->Data = (uint)value;
 
 							char[] dev = CurrentDevice.ToCharArray();
 							fixed(char *devPtr = dev)

@@ -21,8 +21,7 @@ namespace Ndisuio
 		public Scanner() 
 		{
 			NdisuioManager.Init();
-			string[] AdaptorNames = NdisuioManager.AdaptorNames;
-			NdisuioManager.CurrentDevice = AdaptorNames[0];
+			NdisuioManager.CurrentDevice = NdisuioManager.AdaptorNames[0];
 		}
 
 		public int Interval
@@ -70,8 +69,7 @@ namespace Ndisuio
 						// transient... assume
 						try
 						{
-							string[] AdaptorNames = NdisuioManager.AdaptorNames;
-							NdisuioManager.CurrentDevice = AdaptorNames[0];
+							NdisuioManager.CurrentDevice = NdisuioManager.AdaptorNames[0];
 						}
 						catch(Exception)
 						{

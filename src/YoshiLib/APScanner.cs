@@ -509,7 +509,7 @@ namespace YoshiLib
 				// An AP is dropped once it has gone more than AP_IN_VIEW_TIMEOUT (5) seconds
 				// unseen; last seen at t, it is removed on the first pass after t+5 s.
 				if(threshold.CompareTo(DateTime.Now) < 0)
-					removal_list.Add(ap.ToString());
+					removal_list.Add(ap);
 			}
 
 			foreach(string ap in removal_list)

@@ -63,7 +63,7 @@ namespace YoshiLib
             int keyPos = 0;
             for (int i = 0; i < swapPosns.Length; i++)
             {
-                int place = i + (key[keyPos] * (int)(bits / 8));
+                int place = i + (key[keyPos] * (bits / 8));
                 if (++keyPos >= key.Length) keyPos = 0;
                 place %= swapPosns.Length;
 
@@ -78,8 +78,7 @@ namespace YoshiLib
 
 		public static string GetDecodedString(string encoded, string mac)
 		{
-            string t=encoded;
-            string[] arr = t.Split('.');
+            string[] arr = encoded.Split('.');
             byte[] data = new byte[5];
             for (int i = 0; i < data.Length; i++)
             {

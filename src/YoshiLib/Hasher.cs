@@ -51,7 +51,7 @@ namespace YoshiLib
 			int hash = mac.GetHashCode();
 			// The remainder can be negative, and Abs brings it into 0 to Count-1. For example, a
 			// hash of -7 with 5 fruits gives -2, so index 2.
-			hash = (int)Math.Abs(hash % fruits.Count);
+			hash = Math.Abs(hash % fruits.Count);
 			return (FruitType)fruits[hash];
 		}
 	}

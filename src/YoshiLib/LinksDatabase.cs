@@ -94,7 +94,7 @@ namespace YoshiLib
 			GetConnection();
 			Hashtable res = new Hashtable();
 			
-			string k = (string)linksbpt.FirstKey();
+			string k = linksbpt.FirstKey();
 			if (k == null)
 			{
 				Close();
@@ -104,7 +104,7 @@ namespace YoshiLib
 				k.Substring(12, 12), linksbpt[k]);
 			res[k] = b;
 			
-			while ((k = (string)linksbpt.NextKey(k)) != null)
+			while ((k = linksbpt.NextKey(k)) != null)
 				res[k] = AccessPointLink.FromByteArray(k.Substring(0, 12), 
 					k.Substring(12, 12), linksbpt[k]);
 			

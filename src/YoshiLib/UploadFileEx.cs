@@ -103,8 +103,7 @@ namespace YoshiLib {
 					upi.postHeaderBytes.Length);
 
 				// Write out the file contents
-				byte[] buffer=new Byte[checked((uint)Math.
-					Min(4096, (int)upi.fileStream.Length))];
+				byte[] buffer=new Byte[Math.Min(4096, (int)upi.fileStream.Length)];
 				// The buffer is at most 4096 bytes. An empty file gives a zero-length buffer, Read
 				// returns 0 and no file bytes are copied.
 				int bytesRead = 0;

@@ -40,7 +40,6 @@ namespace YoshiLib.Animation
 			this.imageAttr = new ImageAttributes();
 			this.imageAttr.SetColorKey(TRANSPARENCY,TRANSPARENCY);
 			this.timer = new Timer();
-			this.timer = new Timer();
 			this.timer.Tick += new EventHandler(this.timer_Tick);
 		}
 				
@@ -54,7 +53,6 @@ namespace YoshiLib.Animation
 			// The frame count is the strip width divided by the frame width, rounded down. For
 			// example, a 320-pixel strip with 32-pixel frames gives 10 frames.
 			this.numberOfFrames = this.filmStripImage.Width/frameWidth;
-			this.timer = new Timer();
 			this.timer = new System.Windows.Forms.Timer();
 			this.timer.Interval = frameRate;
 			this.timer.Tick += new EventHandler(this.timer_Tick);

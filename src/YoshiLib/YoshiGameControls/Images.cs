@@ -119,7 +119,7 @@ namespace YoshiLib.YoshiGameControls
 		{
 			string id = OpenNETCF.EnumEx.GetName(typeof(FruitType),ft);
 			// Seed kinds map to their base fruit's image by dropping "_seed".
-			return GetImage(id.ToString().Replace("_seed",""));
+			return GetImage(id.Replace("_seed",""));
 		}
 	}
 }

@@ -165,7 +165,7 @@ namespace YoshiLib.YoshiGameControls
 		#region Drawing Methods
 		protected override void OnDrawItem(object sender, OpenNETCF.Windows.Forms.DrawItemEventArgs e)
 		{
-			ListItem item									= (ListItem)this.Items[e.Index];
+			ListItem item									= this.Items[e.Index];
 			Peer peerInRange								= (Peer)peersInRange[item.Text];
 			
 			drawPeeriItem(e,peerInRange);
@@ -217,12 +217,12 @@ namespace YoshiLib.YoshiGameControls
 			if ((String)peer.TextRecord.Entries["user"] != "" && (String)peer.TextRecord.Entries["user"] != null)
 				e.Graphics.DrawString((string)peer.TextRecord.Entries["user"], font, this.brush, e.Bounds.X, e.Bounds.Y);
 			else
-				e.Graphics.DrawString(peer.ID.ToString().Substring(0,10), font, this.brush, e.Bounds.X, e.Bounds.Y);
+				e.Graphics.DrawString(peer.ID.Substring(0,10), font, this.brush, e.Bounds.X, e.Bounds.Y);
 
 			//Draw the basket
 			for (int i= 0; i<peerBasket.Length; i++)
 			{
-				if (((FruitType)peerBasket[i]).ToString().EndsWith("seed"))
+				if (peerBasket[i].ToString().EndsWith("seed"))
 				{
 					Image img = Images.GetImage("acorn");
 					ImageAttributes imageAttr = new ImageAttributes();

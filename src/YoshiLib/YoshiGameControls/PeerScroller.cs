@@ -33,11 +33,11 @@ namespace YoshiLib.YoshiGameControls
         {
             add
             {
-                this.valueChanged = (EventHandler)System.Delegate.Combine(this.valueChanged, value);
+                this.valueChanged += value;
             }
             remove
             {
-                this.valueChanged = (EventHandler)System.Delegate.Remove(this.valueChanged, value);
+                this.valueChanged -= value;
             }
         }
 
@@ -134,12 +134,9 @@ namespace YoshiLib.YoshiGameControls
             }
             set
             {
-                // create a temp rectange
-                Rectangle newBounds = (Rectangle)value;
-
                 // set the bounds
-                this.Location = new Point(newBounds.X, newBounds.Y);
-                this.Size = new Size(newBounds.Width, newBounds.Height);
+                this.Location = new Point(value.X, value.Y);
+                this.Size = new Size(value.Width, value.Height);
 
                 // refresh
                 this.Refresh();

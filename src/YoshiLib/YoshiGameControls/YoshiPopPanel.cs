@@ -77,7 +77,7 @@ namespace YoshiLib.YoshiGameControls
             this.pinned = ap.Pinned;
             this.lastUpdate = ap.LastUpdate;
             // The displayed name is derived from the MAC string and the AP type.
-            this.name = YoshiNamer.getName(ap.Mac.ToString(), ap.APType);
+            this.name = YoshiNamer.getName(ap.Mac, ap.APType);
 
             //if we can visit, put up our "visit" button
             if (canVisit)

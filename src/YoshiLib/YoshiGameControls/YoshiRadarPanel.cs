@@ -177,7 +177,7 @@ namespace YoshiLib.YoshiGameControls
                 {
                     if (locations[i] != null)
                     {
-                        string id = (string)locations[i];
+                        string id = locations[i];
                         
                         //convert to grid coordinates
                         int gridY = i / GRIDSIZE;
