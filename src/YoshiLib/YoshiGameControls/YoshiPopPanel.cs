@@ -84,7 +84,7 @@ namespace YoshiLib.YoshiGameControls
             {
                 connectButton = new ImageButton();
                 connectButton.Image = Images.GetImage("Visit");
-                connectButton.Location = new Point(5, CONNECT_Y);
+                connectButton.Location = new Point(CONNECT_BUFFER, CONNECT_Y);
                 connectButton.Size = new Size(Width - (CONNECT_BUFFER * 2), CONNECT_HEIGHT);
                 connectButton.Click += new EventHandler(connectButton_Click);
 
@@ -191,20 +191,19 @@ namespace YoshiLib.YoshiGameControls
 
         private void drawWants(Graphics g)
         {
-            int basketSize = 5;
-            int Yoffset = 0;
+            int xOffset = 0;
 
-            for (int i = 0; i < basketSize; i++)
+            for (int i = 0; i < BASKET_SIZE; i++)
             {
                 Image img = Images.GetImage(yoshiWants[i]);
 
                 g.DrawImage(img,
-                    new Rectangle(Yoffset, BASKET_Y, Width/5, BASKET_HEIGHT),
+                    new Rectangle(xOffset, BASKET_Y, Width / BASKET_SIZE, BASKET_HEIGHT),
                     0, 0, img.Width, img.Height, GraphicsUnit.Pixel, defaultImageAttributes);
 
                 // Integer division leaves Width % 5 pixels unfilled on the right; a 203 px panel
                 // gives 40 px columns and 3 spare pixels.
-                Yoffset += Width / 5;
+                xOffset += Width / BASKET_SIZE;
             }
         }
 
