@@ -153,7 +153,7 @@ namespace FeedingYoshi
 
 					
 			// Read only for its side effect: the getter writes the stored score into scoreLabel.
-			long foo = Score;
+			long score = Score;
 			// Takes the Debug submenu out of Tools, so its entries cannot be reached from the
 			// menu.
 			menuItem1.MenuItems.Remove(menuItem3);

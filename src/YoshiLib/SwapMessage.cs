@@ -37,7 +37,7 @@ namespace YoshiLib
         /// <summary>
         /// The peer of the person that sent the message
         /// </summary>
-        private Peer sendingPeer2;
+        private Peer senderPeer;
 
         /// <summary>
         /// The peer of the person that has recieved the message
@@ -59,7 +59,7 @@ namespace YoshiLib
         /// <param name="accept"></param>
         public SwapMessage(Peer sender, Peer reciever, string wanted, string give,string accept)
         {
-            this.sendingPeer2 = sender;
+            this.senderPeer = sender;
             this.revieveingPeer = reciever;
             this.wanted = wanted;
             this.give = give;
@@ -70,7 +70,7 @@ namespace YoshiLib
         /// The sender of the message
         /// </summary>
         public Peer SenderPeer {
-            get { return sendingPeer2; }
+            get { return senderPeer; }
         }
 
         /// <summary>
