@@ -16,8 +16,8 @@ using YoshiLib.Helpers;
 namespace Tests
 {
 	/// <summary>
-	/// Form1's own jobs: 1 Start (with the first-run Information dialog), 11 Sounds and Change visible
-	/// name, 12 Tools (About, Help, Exit) and 15 Network pop-ups.
+	/// What Form1 does itself: Start (with the first-run Information dialog), Sounds and Change
+	/// visible name, Tools (About, Help, Exit) and Network pop-ups.
 	/// </summary>
 	public class FormTests
 	{

@@ -14,7 +14,7 @@ using YoshiLib.YoshiGameControls;
 namespace Tests
 {
 	/// <summary>
-	/// Jobs 13 (internet) and 14 (logs), and the rules they rest on, against Game.Web.
+	/// The internet connection and the logs, and the rules they rest on, against Game.Web.
 	/// </summary>
 	public class InternetTests
 	{
@@ -64,7 +64,7 @@ namespace Tests
 		{
 			FeedingYoshi.Form1 form = Game.Form;
 			Game.Ui(() => Game.SetField(form, "Score", 25L));
-			string zip = NewZip("job13.zip");
+			string zip = NewZip("sent.zip");
 			string scoreUrl = null, uploaded = null;
 			bool resumed = false;
 			Game.Web.Handler = (m, url, body) =>
@@ -79,7 +79,7 @@ namespace Tests
 					scoreUrl = url;
 					return Tuple.Create(200, "new,1700000000");
 				}
-				if (url.EndsWith("/Service1.asmx") && body.Contains("job13.zip"))
+				if (url.EndsWith("/Service1.asmx") && body.Contains("sent.zip"))
 					uploaded = Regex.Match(body, "<filename>(.*)</filename>").Groups[1].Value;
 				return Tuple.Create(200, UploadTrue);
 			};
@@ -94,7 +94,7 @@ namespace Tests
 			string mac = Arg(scoreUrl, "mac");
 			Assert.Equal("0a1b2c3d4e5f", Regex.Replace(mac, "[^0-9a-fA-F]", "").ToLower());
 			Assert.EndsWith(",25", Encryption.GetDecodedString(Arg(scoreUrl, "code"), mac));
-			Assert.Equal("job13.zip", uploaded);
+			Assert.Equal("sent.zip", uploaded);
 			Assert.False(File.Exists(zip));
 			Assert.Empty(Directory.GetFiles(YoshiLogger.LOG_DIR, "*.zip"));
 			Assert.Equal(0L, Game.Ui(() => Game.Field<long>(form, "Score")));

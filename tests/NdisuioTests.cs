@@ -7,7 +7,7 @@ using Xunit;
 namespace Tests
 {
 	/// <summary>
-	/// Job 2 (scan) and the NDISUIO rules it rests on, against the device stand-in. The driver is
+	/// Scanning and the NDISUIO rules it rests on, against the device stand-in. The driver is
 	/// the one the game's APScanner opened, so Game.Form comes first.
 	/// </summary>
 	public class NdisuioTests

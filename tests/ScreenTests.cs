@@ -10,8 +10,8 @@ using YoshiLib.YoshiGameControls;
 namespace Tests
 {
 	/// <summary>
-	/// The game's screens as a player uses them (jobs 3 to 7 and the peer panel of 9): rows of the
-	/// main list are tapped, buttons clicked, and Form1 does the rest.
+	/// The game's screens as a player uses them (visit, feed, take a seed, pick, plant and the peer
+	/// panel): rows of the main list are tapped, buttons clicked, and Form1 does the rest.
 	/// </summary>
 	public class ScreenTests
 	{

@@ -14,8 +14,8 @@ using YoshiLib.YoshiGameControls;
 namespace Tests
 {
 	/// <summary>
-	/// Job 8 (keep basket and score), the registry side of jobs 1 and 11 (username, Block network pop
-	/// ups) and job 16 (FTP log upload), with the registry, AP database and FTP stand-ins behind them.
+	/// Keeping basket and score, the registry side of Start and Options (username, Block network pop
+	/// ups) and the FTP log upload, with the registry, AP database and FTP stand-ins behind them.
 	/// </summary>
 	public class StoreTests
 	{
@@ -59,7 +59,7 @@ namespace Tests
 		public void ApDatabaseKeepsTypeCropsAndWantsWhenReopened()
 		{
 			Assert.NotNull(Game.Form);
-			APObject ap = new APObject("00aabbccdd08", "Job8Net", APType.Yoshi);
+			APObject ap = new APObject("00aabbccdd08", "StoredNet", APType.Yoshi);
 			ap.Fruit = FruitType.Grape;
 			ap.Crops = 7;
 			ap.Wants = new FruitType[] { FruitType.Apple, FruitType.Pear, FruitType.Apple_seed, FruitType.Orange, FruitType.Banana };
@@ -80,7 +80,7 @@ namespace Tests
 		public void ReseedOfAPlantationPickedBareIsSent()
 		{
 			Controller controller = Game.Field<Controller>(Game.Form, "controller");
-			APObject ap = new APObject("00aabbccdd07", "Job7Net", APType.Plantation);
+			APObject ap = new APObject("00aabbccdd07", "ReseedNet", APType.Plantation);
 			ap.Crops = 30;
 			ap.Picked = 30;
 			ap.Reseed = true;

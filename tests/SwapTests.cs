@@ -15,7 +15,7 @@ using YoshiLib.YoshiGameControls;
 namespace Tests
 {
 	/// <summary>
-	/// Players nearby (job 9) and swapping (job 10). The game asks through its Controller; the
+	/// Players nearby and swapping. The game asks through its Controller; the
 	/// other player is a second SwapString on port 7819, which the game's own one frees for it.
 	/// </summary>
 	public class SwapTests
